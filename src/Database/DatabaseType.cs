@@ -1,0 +1,8 @@
+namespace Telvovio.Support.Database
+{
+    public enum DatabaseType
+    {
+        Oracle,
+        MariaDB
+    }
+}

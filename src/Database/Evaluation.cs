@@ -1,0 +1,3 @@
+namespace Telvovio.Support.Database.Evaluation
+{
+}

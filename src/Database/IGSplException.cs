@@ -1,0 +1,7 @@
+namespace Telvovio.Support.Database
+{
+    public interface IGSplException
+    {
+        GSplError SplError { get; }
+    }
+}

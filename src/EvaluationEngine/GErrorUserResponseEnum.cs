@@ -1,0 +1,12 @@
+namespace Telvovio.Support.EvaluationEngine
+{
+    public enum GErrorUserResponseEnum
+    {
+        Continue,
+        Stop,
+        ContinueAndIgnore,
+        ContinueAndIgnoreAll,
+        MainLoop,
+        ErrorStop
+    }
+}

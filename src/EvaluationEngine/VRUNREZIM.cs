@@ -1,0 +1,9 @@
+namespace Telvovio.Support.EvaluationEngine
+{
+    public enum VRUNREZIM
+    {
+        ON_LINE,
+        run,
+        VRNR_GOPAL
+    }
+}

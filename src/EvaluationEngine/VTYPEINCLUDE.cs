@@ -1,0 +1,8 @@
+namespace Telvovio.Support.EvaluationEngine
+{
+    public enum VTYPEINCLUDE
+    {
+        INCLUDE,
+        MACRO
+    }
+}
