@@ -145,8 +145,8 @@ namespace Telvovio.Support.ScriptEngine {
 		  _AdtEvalEng.SetLVar("Var.unl_unicode", true);
 		  _AdtEvalEng.SetLVar("Var.unl_config", true);
 
-      _AdtEvalEng.SetLVar("Var.akt_adt_cmd", "");
-      _AdtEvalEng.SetLVar("Var.akt_sql_cmd", "");
+      _AdtEvalEng.SetGVar("Var.akt_adt_cmd", "");
+      _AdtEvalEng.SetGVar("Var.akt_sql_cmd", "");
 
       _AdtEvalEng.SetLVar("Var.last_cmd_duration", 0);
       _AdtEvalEng.SetLVar("Var.last_sql_cmd_duration", 0);

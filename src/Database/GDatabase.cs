@@ -41,6 +41,7 @@ namespace Telvovio.Support.Database
             csb.UserID = Setup.Login;
             csb.Password = Setup.Password?.GetPlainText();
             csb.AllowUserVariables = true;
+            csb.Pooling = false;
             Close();
             _connection = new MySqlConnection(csb.ConnectionString);
             try
