@@ -62,7 +62,7 @@ namespace Telvovio.Support.Database
             for (Exception e = a_exc; e != null; e = e.InnerException)
             {
                 MySqlException my = e as MySqlException;
-                if (my != null && (my.Number == 1927 || my.Number == 2006 || my.Number == 2013 || my.ErrorCode == MySqlErrorCode.UnableToConnectToHost))
+                if (my != null && (my.Number == 1927 || my.Number == 2006 || my.Number == 2013))
                     return true;
                 if (e is EndOfStreamException || e is IOException || e is SocketException)
                     return true;

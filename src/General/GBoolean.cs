@@ -3,18 +3,11 @@ using System.Globalization;
 
 namespace Telvovio.General
 {
-    public class GBoolean : IGDbType
+    public class GBoolean : GDbValue<bool>
     {
-        public bool? Value { get; }
-
         public GBoolean(bool? a_value)
+            : base(a_value)
         {
-            Value = a_value;
-        }
-
-        public object DbValue
-        {
-            get { return Value; }
         }
 
         /// <summary>
@@ -22,16 +15,8 @@ namespace Telvovio.General
         /// </summary>
         public static GBoolean Parse(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return new GBoolean(null);
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GBoolean(Convert.ToBoolean(a_value, CultureInfo.InvariantCulture));
-        }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value, CultureInfo.InvariantCulture);
+            object value = Plain(a_value);
+            return new GBoolean(value == null ? null : Convert.ToBoolean(value, CultureInfo.InvariantCulture));
         }
     }
 }

@@ -3,18 +3,11 @@ using System.Globalization;
 
 namespace Telvovio.General
 {
-    public class GDate : IGDbType
+    public class GDate : GDbValue<DateTime>
     {
-        public DateTime? Value { get; }
-
         public GDate(DateTime? a_value)
+            : base(a_value?.Date)
         {
-            Value = a_value?.Date;
-        }
-
-        public object DbValue
-        {
-            get { return Value; }
         }
 
         /// <summary>
@@ -22,16 +15,8 @@ namespace Telvovio.General
         /// </summary>
         public static GDate Parse(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return new GDate(null);
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GDate(Convert.ToDateTime(a_value, CultureInfo.InvariantCulture).Date);
-        }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value, CultureInfo.InvariantCulture);
+            object value = Plain(a_value);
+            return new GDate(value == null ? null : Convert.ToDateTime(value, CultureInfo.InvariantCulture));
         }
     }
 }

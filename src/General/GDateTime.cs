@@ -3,18 +3,11 @@ using System.Globalization;
 
 namespace Telvovio.General
 {
-    public class GDateTime : IGDbType
+    public class GDateTime : GDbValue<DateTime>
     {
-        public DateTime? Value { get; }
-
         public GDateTime(DateTime? a_value)
+            : base(a_value)
         {
-            Value = a_value;
-        }
-
-        public object DbValue
-        {
-            get { return Value; }
         }
 
         /// <summary>
@@ -22,16 +15,8 @@ namespace Telvovio.General
         /// </summary>
         public static GDateTime Parse(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return new GDateTime(null);
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GDateTime(Convert.ToDateTime(a_value, CultureInfo.InvariantCulture));
-        }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value, CultureInfo.InvariantCulture);
+            object value = Plain(a_value);
+            return new GDateTime(value == null ? null : Convert.ToDateTime(value, CultureInfo.InvariantCulture));
         }
     }
 }

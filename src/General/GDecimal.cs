@@ -3,18 +3,11 @@ using System.Globalization;
 
 namespace Telvovio.General
 {
-    public class GDecimal : IGDbType
+    public class GDecimal : GDbValue<decimal>
     {
-        public decimal? Value { get; }
-
         public GDecimal(decimal? a_value)
+            : base(a_value)
         {
-            Value = a_value;
-        }
-
-        public object DbValue
-        {
-            get { return Value; }
         }
 
         /// <summary>
@@ -22,16 +15,8 @@ namespace Telvovio.General
         /// </summary>
         public static GDecimal Parse(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return new GDecimal(null);
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GDecimal(Convert.ToDecimal(a_value, CultureInfo.InvariantCulture));
-        }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value, CultureInfo.InvariantCulture);
+            object value = Plain(a_value);
+            return new GDecimal(value == null ? null : Convert.ToDecimal(value, CultureInfo.InvariantCulture));
         }
     }
 }

@@ -3,18 +3,11 @@ using System.Globalization;
 
 namespace Telvovio.General
 {
-    public class GInt16 : IGDbType
+    public class GInt16 : GDbValue<short>
     {
-        public short? Value { get; }
-
         public GInt16(short? a_value)
+            : base(a_value)
         {
-            Value = a_value;
-        }
-
-        public object DbValue
-        {
-            get { return Value; }
         }
 
         /// <summary>
@@ -22,16 +15,8 @@ namespace Telvovio.General
         /// </summary>
         public static GInt16 Parse(object a_value)
         {
-            if (a_value == null || a_value is DBNull)
-                return new GInt16(null);
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GInt16(Convert.ToInt16(a_value, CultureInfo.InvariantCulture));
-        }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value, CultureInfo.InvariantCulture);
+            object value = Plain(a_value);
+            return new GInt16(value == null ? null : Convert.ToInt16(value, CultureInfo.InvariantCulture));
         }
     }
 }

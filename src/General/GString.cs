@@ -19,9 +19,8 @@ namespace Telvovio.General
 
         public static GString Parse(object a_value)
         {
-            if (a_value is IGDbType)
-                return Parse(((IGDbType)a_value).DbValue);
-            return new GString(a_value == null || a_value is DBNull ? null : Convert.ToString(a_value, CultureInfo.InvariantCulture));
+            object value = a_value is IGDbType ? ((IGDbType)a_value).DbValue : a_value;
+            return new GString(value == null || value is DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override string ToString()

@@ -8,13 +8,6 @@ namespace Telvovio.Support.ScriptEngine.Tests
 {
     public class DatabaseTests
     {
-        private static GScriptEngine Connected(string a_script)
-        {
-            GScriptEngine engine = TestUtil.Engine(("main.adt", a_script));
-            Assert.True(engine.DbConnect("local", "adt", "adt"));
-            return engine;
-        }
-
         private static object Scalar(GDatabase a_db, string a_sql)
         {
             using (DbDataReader r = a_db.ExecuteReader(a_sql, null))
@@ -49,7 +42,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void Sql_commands_run_with_bound_values()
         {
-            GScriptEngine engine = Connected("--##ERROR IGNORE;;\ndrop table t_cmd;;\n--##ERROR STOP;;\ncreate table t_cmd (id int, name varchar(20));;\n"
+            GScriptEngine engine = TestUtil.Connected("--##ERROR IGNORE;;\ndrop table t_cmd;;\n--##ERROR STOP;;\ncreate table t_cmd (id int, name varchar(20));;\n"
                 + "insert into t_cmd values (:Var.x, 'it''s') -- first row\n;;\ninsert into t_cmd values (:VAL.(Var.x + 1), \"b\");;\n"
                 + "--##LET Var.ins = Var.last_sql_cmd;;\nupdate t_cmd set name = 'u' where id >= :Var.x;;\n--##LET Var.upd = Var.sqlnrows;;\n"
                 + "delete from t_cmd where id = 6;;\n--##LET Var.del = Var.sqlnrows;;\n--##LET Var.n = (select count(*) from t_cmd);;\ndrop table t_cmd;;\n");
@@ -65,7 +58,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void Select_prints_and_let_fills_variables_and_rows()
         {
-            GScriptEngine engine = Connected("--##DEFINE Var.r VTADODB_CONNECTION;;\nselect 1 as a, 'x' as b union select 2, null;;\n"
+            GScriptEngine engine = TestUtil.Connected("--##DEFINE Var.r VTADODB_CONNECTION;;\nselect 1 as a, 'x' as b union select 2, null;;\n"
                 + "--##LET Var.a, Var.b = (select 7, 'seven');;\n--##LET Var.r = (select 3 as id, 'three' as Name);;\n--##LET Var.name = Var.r.name;;\n"
                 + "--##LET Var.r.name = 'changed';;\n--##LET Var.c = (select 1 from dual where 1 = 0);;\n--##LET Var.code = Var.sqlcode;;\n");
             string out_file = System.IO.Path.Combine(TestUtil.TempDir(), "out.txt");
@@ -80,7 +73,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             Assert.Null(engine.AdtEvalEng.GetVar("Var.c"));
             Assert.Equal(100, engine.AdtEvalEng.GetVar("Var.code"));
 
-            Assert.Throws<GAdtInvalidArgumentException>(() => Connected("--##LET Var.a, Var.b = (select 1);;\n").Run());
+            Assert.Throws<GAdtInvalidArgumentException>(() => TestUtil.Connected("--##LET Var.a, Var.b = (select 1);;\n").Run());
         }
 
         [Fact]
@@ -90,7 +83,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             {
                 other.ExecuteNonQuery("drop table if exists t_tx", null);
                 other.ExecuteNonQuery("create table t_tx (id int)", null);
-                GScriptEngine engine = Connected("begin work;;\ninsert into t_tx values (1);;\n--##ROLLBACK;;\ninsert into t_tx values (2);;\n"
+                GScriptEngine engine = TestUtil.Connected("begin work;;\ninsert into t_tx values (1);;\n--##ROLLBACK;;\ninsert into t_tx values (2);;\n"
                     + "--##LET Var.cid = (select connection_id());;\n--##COMMIT;;\ninsert into t_tx values (3);;\nrollback;;\n"
                     + "insert into t_tx values (4);;\ncommit;;\n--##RECONNECT;;\n--##LET Var.cid2 = (select connection_id());;\n");
                 List<object> seen = new List<object>();

@@ -10,18 +10,11 @@ namespace Telvovio.Support.ScriptEngine.Tests
 {
     public class FileListTaskTests
     {
-        private static GScriptEngine Connected(string a_script)
-        {
-            GScriptEngine engine = TestUtil.Engine(("main.adt", a_script));
-            Assert.True(engine.DbConnect("local", "adt", "adt"));
-            return engine;
-        }
-
         [Fact]
         public void Unload_and_output_write_rows_and_load_reads_them_back()
         {
             string dir = TestUtil.TempDir();
-            GScriptEngine engine = Connected("create temporary table t_unl (id int, name varchar(20));;\ninsert into t_unl values (1, 'a'), (2, null);;\n"
+            GScriptEngine engine = TestUtil.Connected("create temporary table t_unl (id int, name varchar(20));;\ninsert into t_unl values (1, 'a'), (2, null);;\n"
                 + "UNLOAD TO '@(dir)/a.unl' select * from t_unl order by id;;\nOUTPUT TO '@(dir)/b.unl' DELIMITER ';' select * from t_unl order by id;;\n"
                 + "create temporary table t_load (id int, name varchar(20));;\nLOAD FROM '@(dir)/a.unl' INSERT INTO t_load;;\n--##LET Var.loaded = Var.sqlnrows;;\n"
                 + "--##LET Var.ids, Var.names = (select group_concat(id order by id), group_concat(coalesce(name, 'NULL') order by id) from t_load);;\n");
@@ -47,7 +40,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 }
                 db.Commit();
             }
-            GScriptEngine engine = Connected("--##LET Var.l = List_From_Select((), select id from t_list order by id);;\n--##LET Var.a, Var.b = Var.l;;\n"
+            GScriptEngine engine = TestUtil.Connected("--##LET Var.l = List_From_Select((), select id from t_list order by id);;\n--##LET Var.a, Var.b = Var.l;;\n"
                 + "--##LET Var.both = List_From_Select((adt, adt2), select id from t_list order by id);;\n--## List_From_Select((adt2), select id * 10 from t_list);;\n");
             string out_file = Path.Combine(TestUtil.TempDir(), "out.txt");
             engine.AdtEvalEng.SetVar("Var.out_file", out_file);
@@ -66,13 +59,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
             for (int i = 1; i <= 10; i++)
                 script.Append("insert into t_task select " + i + ", :Var.task_id, connection_id() from dual where sleep(0.2) = 0;;\n");
             script.Append("--##MULTITASK STOP;;\n--##LET Var.n, Var.conns = (select count(*), count(distinct conn) from t_task where conn <> connection_id());;\n");
-            GScriptEngine engine = Connected(script.ToString());
+            GScriptEngine engine = TestUtil.Connected(script.ToString());
 
             Assert.True(engine.Run());
             Assert.Equal(10L, engine.AdtEvalEng.GetVar("Var.n"));
             Assert.Equal(2L, engine.AdtEvalEng.GetVar("Var.conns"));
 
-            Exception exc = Assert.ThrowsAny<Exception>(() => Connected("--##MULTITASK START 2;;\ninsert into t_missing values (1);;\n--##MULTITASK STOP;;\n").Run());
+            Exception exc = Assert.ThrowsAny<Exception>(() => TestUtil.Connected("--##MULTITASK START 2;;\ninsert into t_missing values (1);;\n--##MULTITASK STOP;;\n").Run());
             Assert.Equal(-1146, ((GDBException)exc).SqlErrNumber);
         }
     }

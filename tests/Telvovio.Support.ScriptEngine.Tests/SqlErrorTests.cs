@@ -8,20 +8,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
 {
     public class SqlErrorTests
     {
-        private static GScriptEngine Connected(string a_script)
-        {
-            GScriptEngine engine = TestUtil.Engine(("main.adt", a_script));
-            Assert.True(engine.DbConnect("local", "adt", "adt"));
-            return engine;
-        }
-
         [Theory]
         [InlineData("--##ERROR IGNORE;;\n", true)]
         [InlineData("--##IGNORE(-1050;-1146);;\n", true)]
         [InlineData("", false)]
         public void A_failing_statement_sets_the_sql_variables_and_stops_or_is_passed_over(string a_setting, bool a_goes_on)
         {
-            GScriptEngine engine = Connected("create temporary table t_err (id int);;\ninsert into t_err values (1);;\n" + a_setting
+            GScriptEngine engine = TestUtil.Connected("create temporary table t_err (id int);;\ninsert into t_err values (1);;\n" + a_setting
                 + "insert into t_missing values (1);;\n--##LET Var.code = Var.sqlcode;;\n--##LET Var.dbcode = Var.sqldbcode;;\n--##LET Var.text = Var.sqlerrtext;;\n"
                 + "--##LET Var.n = (select count(*) from t_err);;\n");
 
@@ -44,7 +37,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void A_failing_statement_lands_in_catch_and_a_signal_comes_through_the_spl_error()
         {
-            GScriptEngine engine = Connected("--##TRY\nselect * from t_missing;;\n--##CATCH(e)\n--##LET Var.caught = Var.error_number;;\n--##ENDTRY\n"
+            GScriptEngine engine = TestUtil.Connected("--##TRY\nselect * from t_missing;;\n--##CATCH(e)\n--##LET Var.caught = Var.error_number;;\n--##ENDTRY\n"
                 + "drop procedure if exists p_signal;;\ncreate procedure p_signal() begin signal sqlstate '45000' set message_text = 'own error', mysql_errno = 30001; end;;\n"
                 + "call p_signal();;\n");
 
@@ -58,7 +51,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void A_lost_connection_is_restored_and_the_command_runs_again()
         {
-            GScriptEngine engine = Connected("--##LET Var.cid = (select connection_id());;\n--##LET Var.cid2 = (select connection_id());;\n");
+            GScriptEngine engine = TestUtil.Connected("--##LET Var.cid = (select connection_id());;\n--##LET Var.cid2 = (select connection_id());;\n");
             using (GDatabase other = TestUtil.Connect())
             {
                 bool killed = false;

@@ -53,6 +53,16 @@ namespace Telvovio.Support.ScriptEngine.Tests
             return File.ReadAllText(out_file).Replace("\r", "");
         }
 
+        /// <summary>
+        /// An engine over one script in memory, connected to the local profile.
+        /// </summary>
+        public static GScriptEngine Connected(string a_script)
+        {
+            GScriptEngine engine = Engine(("main.adt", a_script));
+            Xunit.Assert.True(engine.DbConnect("local", "adt", "adt"));
+            return engine;
+        }
+
         public static GDatabase Connect()
         {
             GDatabase db = new GDatabase();
