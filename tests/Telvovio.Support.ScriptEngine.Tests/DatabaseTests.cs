@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
+using Telvovio.Support.AdtScriptSourceManager;
 using Telvovio.Support.Database;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
@@ -35,6 +36,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
             using (GDatabase db = TestUtil.Connect())
             {
                 Assert.Equal(3L, System.Convert.ToInt64(GScriptEngine.Run("--##DEFINE Var.n vOINT8;;\n--##LET Var.n = (select 1 + :Var.a);;\n", new Dictionary<string, object> { { "a", 2 } }, db)["n"]));
+                Assert.True(db.Connected);
+
+                GAdtScriptSourceManagerMemory manager = new GAdtScriptSourceManagerMemory(new Dictionary<string, string> { { "main.adt", "--##LET Var.n = (select :Var.a * 2);;\n" } });
+                GScriptEngine engine2 = new GScriptEngine(manager, manager.MakeAdtScriptReader("main.adt"), System.Threading.CancellationToken.None, new Dictionary<string, object> { { "a", 4 } }, db);
+                Assert.True(engine2.Run());
+                Assert.Equal(8L, System.Convert.ToInt64(engine2.AdtEvalEng.GetVar("Var.n")));
+                engine2.Dispose();
                 Assert.True(db.Connected);
             }
         }

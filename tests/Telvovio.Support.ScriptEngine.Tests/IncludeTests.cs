@@ -12,7 +12,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             ("main.adt", "--##DEFINE Var.r vOTXT;;\n--##LET Var.seen = 2;;\n--##LET Var.a, Var.b = INCLUDE('sub.adt', Var.seen - 1, 'x');;\n"
                 + "--##LET Var.r = Var.a + Var.b;;\n--##INCLUDE('missing.adt');;\n--##TRY_INCLUDE('Missing.adt');;\n"
                 + "--##MACRO('MAC.adt', 2);;\n--##LET Var.r = Var.r + Var.m;;\n--##INCLUDE('halt.adt');;\n--##LET Var.r = 'after halt';;\n"),
-            ("sub.adt", "--##RETURN(Var.in_arg_0 + 1, Var.in_arg_1);;\n--##LET Var.never = 1;;\n"),
+            ("sub.adt", "--##RETURN((Var.in_arg_0 + 1), Var.in_arg_1);;\n--##LET Var.never = 1;;\n"),
             ("mac.adt", "--##LET Var.m = Var.in_arg_0 * Var.seen;;\n"),
             ("halt.adt", "--##HALT\n")
         };

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Telvovio.General;
+using Telvovio.Support.AdtScriptSourceManager;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
 
@@ -78,9 +80,9 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 + "--##IF Var.i = 2 THEN\n--##CONTINUE\n--##ENDIF\n"
                 + "--##IF Var.i = 5 THEN\n--##EXIT\n--##ENDIF\n"
                 + "--##LET Var.j = 0;;\n--##DO_WHILE Var.j < Var.i LOOP\n--##LET Var.j = Var.j + 1;;\n--##END_LOOP\n"
-                + "--##LET Var.s = Var.s + Var.j;;\n--##END_LOOP\n--##LET Var.s = Var.s + '!';;\n");
+                + "--##LET Var.s = Var.s + Var.j + 'č';;\n--##END_LOOP\n--##LET Var.s = Var.s + '!';;\n");
 
-            Assert.Equal("134!", result["s"]);
+            Assert.Equal("1č3č4č!", result["s"]);
         }
 
         [Fact]
@@ -97,7 +99,8 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void StepOne_runs_one_command_at_a_time()
         {
-            GScriptEngine engine = TestUtil.Engine(("main.adt", "--##LET Var.x = 1;;\n--##LET Var.x = Var.x + 1;;\n"));
+            GAdtScriptSourceManagerMemory manager = new GAdtScriptSourceManagerMemory(new Dictionary<string, string> { { "main.adt", "--##LET Var.x = Var.start;;\n--##LET Var.x = Var.x + 1;;\n" } });
+            GScriptEngine engine = new GScriptEngine(manager, manager.MakeAdtScriptReader("main.adt"), CancellationToken.None, new Dictionary<string, object> { { "Var.start", 1 } });
             Assert.True(engine.StepOne());
             Assert.Equal(1, engine.AdtEvalEng.GetVar("Var.x"));
             Assert.True(engine.StepOne());
