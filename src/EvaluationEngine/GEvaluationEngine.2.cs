@@ -82,12 +82,12 @@ namespace Telvovio.Support.EvaluationEngine
 
         public void LogAdtError(GAdtException a_exc)
         {
-            LogErr(a_exc.LongMessage, a_exc.AdtErrNumber);
+            LogErr(a_exc.LongMessage, ErrorNumber(a_exc));
         }
 
         public void LogSqlError(GAdtException a_exc, string a_text)
         {
-            LogErr(a_text + Environment.NewLine + a_exc.LongMessage, a_exc.AdtErrNumber);
+            LogErr(a_text + Environment.NewLine + a_exc.LongMessage, ErrorNumber(a_exc));
         }
         #endregion output and logs
 
@@ -170,19 +170,22 @@ namespace Telvovio.Support.EvaluationEngine
         public void SaveCommandState(string a_label, Exception a_exc)
         {
             GAdtException adt = a_exc as GAdtException;
-            GException_code(a_exc, out int? number);
             SetVar(a_label, adt != null ? adt.AdtErrText : a_exc.Message);
-            SetVar("Var.error_number", number);
+            SetVar("Var.error_number", ErrorNumber(a_exc));
         }
 
-        private static void GException_code(Exception a_exc, out int? a_number)
+        /// <summary>
+        /// The server's number (negative) for a SQL error, else the message number.
+        /// </summary>
+        private static int? ErrorNumber(Exception a_exc)
         {
             if (a_exc is GAdtSqlCommandException)
-                a_number = ((GAdtSqlCommandException)a_exc).SqlErrNumber;
-            else if (a_exc is Telvovio.General.GException)
-                a_number = ((Telvovio.General.GException)a_exc).Code;
-            else
-                a_number = null;
+                return ((GAdtSqlCommandException)a_exc).SqlErrNumber;
+            if (a_exc is GDBException)
+                return ((GDBException)a_exc).SqlErrNumber;
+            if (a_exc is Telvovio.General.GException)
+                return ((Telvovio.General.GException)a_exc).Code;
+            return null;
         }
         #endregion include, return, throw
 

@@ -57,7 +57,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             StringBuilder script = new StringBuilder("create or replace table t_task (id int, task int, conn bigint);;\ncommit;;\n--##MULTITASK START 2;;\n");
             // Each insert waits a little, so both workers take some of them.
             for (int i = 1; i <= 10; i++)
-                script.Append("insert into t_task select " + i + ", :Var.task_id, connection_id() from dual where sleep(0.2) = 0;;\n");
+                script.Append("insert into t_task select " + i + ", :Var.task_id, connection_id() from dual where sleep(0.3) = 0;;\n");
             script.Append("--##MULTITASK STOP;;\n--##LET Var.n, Var.conns = (select count(*), count(distinct conn) from t_task where conn <> connection_id());;\n");
             GScriptEngine engine = TestUtil.Connected(script.ToString());
 
