@@ -916,7 +916,7 @@ namespace Telvovio.Support.ScriptEngine
                 try
                 {
                     // Only the side effects matter. The result is discarded.
-                    _ = _AdtEvalEng.Evaluate(funkce);
+                    _ = a_AdtEvalEng.Evaluate(funkce);
                 }
                 catch (GAdtException ex)
                 {

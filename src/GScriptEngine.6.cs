@@ -782,7 +782,7 @@ namespace Telvovio.Support.ScriptEngine
             {
                 p = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "THROW", false);
             }
-            return _AdtEvalEng.Delej_Throw(a_prikaz, p);
+            return a_AdtEvalEng.Delej_Throw(a_prikaz, p);
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace Telvovio.Support.ScriptEngine
         private bool Delej_MessageBox(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
             string p = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
-            return _AdtEvalEng.Delej_Message(a_prikaz, p);
+            return a_AdtEvalEng.Delej_Message(a_prikaz, p);
         }
 
         /// <summary>

@@ -29,8 +29,11 @@ namespace Telvovio.Support.AdtScriptSourceManager
             for (int i = 0; i < _text.Length; i++)
             {
                 _offsets[i] = offset;
-                // A surrogate pair is counted on its second half.
-                offset += char.IsHighSurrogate(_text[i]) ? 0 : (char.IsLowSurrogate(_text[i]) && i > 0 ? encoding.GetByteCount(_text.Substring(i - 1, 2)) : GetByteCountForChar(_text[i]));
+                // A surrogate pair is counted whole on its first half.
+                if (char.IsSurrogatePair(_text, i))
+                    offset += encoding.GetByteCount(_text.Substring(i, 2));
+                else if (!char.IsLowSurrogate(_text[i]))
+                    offset += GetByteCountForChar(_text[i]);
             }
             _offsets[_text.Length] = a_bytes.Length;
         }

@@ -96,13 +96,15 @@ namespace Telvovio.Support.Database
         }
 
         /// <summary>
-        /// A new connection with the same setup, on which each command commits by itself.
+        /// A new connection with the same setup, on which each command commits by itself; an
+        /// unconnected database gives another unconnected one.
         /// </summary>
         public GDatabase Clone()
         {
             GDatabase db = new GDatabase();
             db._autocommit = true;
-            db.Connect(Setup);
+            if (Setup != null)
+                db.Connect(Setup);
             return db;
         }
 

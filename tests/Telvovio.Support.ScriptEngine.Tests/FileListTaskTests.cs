@@ -58,10 +58,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
             // Each insert waits a little, so both workers take some of them.
             for (int i = 1; i <= 10; i++)
                 script.Append("insert into t_task select " + i + ", :Var.task_id, connection_id() from dual where sleep(0.3) = 0;;\n");
-            script.Append("--##MULTITASK STOP;;\n--##LET Var.n, Var.conns = (select count(*), count(distinct conn) from t_task where conn <> connection_id());;\n");
+            script.Append("--## Print_Ln('task ' + Var.task_id);;\n--##MULTITASK STOP;;\n--##LET Var.n, Var.conns = (select count(*), count(distinct conn) from t_task where conn <> connection_id());;\n");
             GScriptEngine engine = TestUtil.Connected(script.ToString());
+            string out_file = Path.Combine(TestUtil.TempDir(), "out.txt");
+            engine.AdtEvalEng.SetVar("Var.out_file", out_file);
 
             Assert.True(engine.Run());
+            Assert.Matches("^task [12]\n$", File.ReadAllText(out_file).Replace("\r", ""));
             Assert.Equal(10L, engine.AdtEvalEng.GetVar("Var.n"));
             Assert.Equal(2L, engine.AdtEvalEng.GetVar("Var.conns"));
 
