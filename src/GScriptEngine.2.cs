@@ -393,6 +393,9 @@ namespace Telvovio.Support.ScriptEngine {
       int script_line_num = 0;
       int script_char_num = 0;
 
+      // At the end of the script there is no command, so a search for a block end stops there.
+      if (_AdtScriptReader.EndOfStream) return null;
+
       int read_cycle_char_num_start = this._AdtScriptReader.akt_char_num;
       int read_cycle_line_num_start = this._AdtScriptReader.akt_line_num;
       int read_cycle_line_char_num_start = this._AdtScriptReader.akt_line_char_num;

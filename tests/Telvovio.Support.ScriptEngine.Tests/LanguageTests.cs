@@ -70,6 +70,10 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 Assert.Equal(expected, Run(script, new Dictionary<string, object> { { "a", a }, { "b", b } })["r"]);
 
             Assert.Equal(21300083, Assert.Throws<GAdtInvalidTypeException>(() => Run("--##IF 1 THEN\n--##ENDIF\n")).AdtErrNumber);
+            // A false IF whose ENDIF is missing skips to the end of the script.
+            GScriptEngine engine = TestUtil.Engine(("main.adt", "--##IF FALSE THEN\n--##LET Var.x = 1;;\n"));
+            Assert.True(engine.Run());
+            Assert.False(engine.AdtEvalEng.TestVar("Var.x"));
         }
 
         [Fact]
