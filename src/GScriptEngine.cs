@@ -157,7 +157,7 @@ namespace Telvovio.Support.ScriptEngine
                                 switch (lSourceTypeVariableEngine)
                                 {
                                     case VTYPE.vOTXT:
-                                        lResult.Add(kvp.Key, new GString(lGdbType.DbValue.ToString()));
+                                        lResult.Add(kvp.Key, new GString(lGdbType.DbValue?.ToString()));
                                         break;
                                     case VTYPE.vOINT2:
                                         lResult.Add(kvp.Key, GInt16.Parse(lGdbType.DbValue));
@@ -269,7 +269,7 @@ namespace Telvovio.Support.ScriptEngine
                                 switch (lSourceTypeVariableEngine)
                                 {
                                     case VTYPE.vOTXT:
-                                        lResult.Add(kvp.Key, new GString(lGdbType.DbValue.ToString()));
+                                        lResult.Add(kvp.Key, new GString(lGdbType.DbValue?.ToString()));
                                         break;
                                     case VTYPE.vOINT2:
                                         lResult.Add(kvp.Key, GInt16.Parse(lGdbType.DbValue));

@@ -158,6 +158,9 @@ namespace Telvovio.Support.ScriptEngine.Tests
             Assembly assembly = Assembly.GetExecutingAssembly();
             const string ns = "Telvovio.Support.ScriptEngine.Tests";
             Assert.Equal(5, GScriptEngine.Run(assembly, ns, "Scripts", "res_main.adt", new Dictionary<string, object> { { "a", 4 } })["total"]);
+            Dictionary<string, IGDbType> typed = GScriptEngine.Run(assembly, ns, "Scripts", "res_main.adt", null, new Dictionary<string, IGDbType> { { "a", new GInt32(4) } });
+            Assert.Equal(5, typed["total"].DbValue);
+            Assert.Null(typed["text_out"].DbValue);
 
             Func<string, object> verze = revize => GScriptEngine.Run(assembly, ns, "Scripts", "res_revize.adt", (Telvovio.Support.Database.GDatabase)null, new Dictionary<string, IGDbType>(), new GGdtContextData { revize = revize })["v"].DbValue;
             Assert.Equal("5.2.3", verze("5.2.3.1234"));
