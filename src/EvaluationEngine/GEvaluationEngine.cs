@@ -132,10 +132,7 @@ namespace Telvovio.Support.EvaluationEngine
             }
             else
             {
-                lock (a_dict)
-                {
-                    a_dict[name] = a_value;
-                }
+                a_dict[name] = a_value;
             }
             OnVarValueChanged?.Invoke(name, a_value, GetVarType(name), null, a_scope, task_id);
         }
