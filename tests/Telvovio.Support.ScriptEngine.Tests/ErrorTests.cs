@@ -67,7 +67,8 @@ namespace Telvovio.Support.ScriptEngine.Tests
 
         [Theory]
         [InlineData(true, false)]
-        [InlineData(false, true)]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
         public void On_error_handler_swallows_or_rethrows_the_error(bool a_swallow, bool a_out)
         {
             GScriptEngine engine = TestUtil.Engine(("main.adt", "--##ON_ERROR(IN) INCLUDE handler.adt;;\n" + (a_out ? "--##ON_ERROR(OUT);;\n" : "") + "--##LET Var.x = Var.missing;;\n"),
