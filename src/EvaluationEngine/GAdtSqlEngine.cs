@@ -251,17 +251,28 @@ namespace Telvovio.Support.EvaluationEngine
         }
 
         /// <summary>
+        /// Splits "a_head 'file' [DELIMITER 'c'] rest" into the file, the delimiter (| when not
+        /// given) and the rest, which a_rest matches.
+        /// </summary>
+        private string FileCommand(GAdtCommand a_command, string a_head, string a_rest, out string a_file, out string a_delimiter)
+        {
+            Match m = Regex.Match(a_command.command_text, @"^\s*" + a_head + @"\s+(\S+)\s+(?:DELIMITER\s+(\S+)\s+)?" + a_rest + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (!m.Success)
+                throw new GAdtInvalidSyntaxException(21370114, 21300130, a_command, a_command.command_text);
+            a_file = Resolve(a_command, m.Groups[1].Value);
+            a_delimiter = m.Groups[2].Success ? Resolve(a_command, m.Groups[2].Value) : "|";
+            return m.Groups[3].Value;
+        }
+
+        /// <summary>
         /// UNLOAD TO 'file' [DELIMITER 'c'] select ...: each row on one line, each value followed
         /// by the delimiter, null as empty.
         /// </summary>
         public bool Delej_Unload(GAdtCommand a_command)
         {
-            Match m = Regex.Match(a_command.command_text, @"^\s*(?:UNLOAD|OUTPUT)\s+TO\s+(\S+)\s+(?:DELIMITER\s+(\S+)\s+)?(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (!m.Success)
-                throw new GAdtInvalidSyntaxException(21370114, 21300130, a_command, a_command.command_text);
-            string file = Resolve(a_command, m.Groups[1].Value);
-            string delimiter = m.Groups[2].Success ? Resolve(a_command, m.Groups[2].Value) : "|";
-            RunSql(a_command, m.Groups[3].Value, (sql, pars) =>
+            string file, delimiter;
+            string select = FileCommand(a_command, @"(?:UNLOAD|OUTPUT)\s+TO", "(.*)", out file, out delimiter);
+            RunSql(a_command, select, (sql, pars) =>
             {
                 int rows = 0;
                 using (StreamWriter w = new StreamWriter(file, false, UnlEncoding))
@@ -287,12 +298,9 @@ namespace Telvovio.Support.EvaluationEngine
         /// </summary>
         public bool Delej_Load(GAdtCommand a_command)
         {
-            Match m = Regex.Match(a_command.command_text, @"^\s*LOAD\s+FROM\s+(\S+)\s+(?:DELIMITER\s+(\S+)\s+)?(INSERT\s+INTO\s+.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (!m.Success)
-                throw new GAdtInvalidSyntaxException(21370115, 21300131, a_command, a_command.command_text);
-            string file = Resolve(a_command, m.Groups[1].Value);
-            string delimiter = m.Groups[2].Success ? Resolve(a_command, m.Groups[2].Value) : "|";
-            RunSql(a_command, m.Groups[3].Value, (insert, no_pars) =>
+            string file, delimiter;
+            string insert_into = FileCommand(a_command, @"LOAD\s+FROM", @"(INSERT\s+INTO\s+.*)", out file, out delimiter);
+            RunSql(a_command, insert_into, (insert, no_pars) =>
             {
                 int rows = 0;
                 foreach (string line in File.ReadAllLines(file, UnlEncoding).Where(l => l != ""))
