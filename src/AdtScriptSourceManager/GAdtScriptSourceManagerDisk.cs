@@ -21,18 +21,15 @@ namespace Telvovio.Support.AdtScriptSourceManager
             get { return "file"; }
         }
 
-        public override bool ScriptExists(string a_script_name)
+        protected override string FindOwnScript(string a_script_name)
         {
-            return base.ScriptExists(a_script_name) || FindFile(a_script_name) != null;
+            return FindFile(a_script_name);
         }
 
-        protected override byte[] ReadScript(string a_script_name, out string a_reader_name)
+        protected override byte[] ReadOwnScript(string a_script_name, string a_found, out string a_reader_name)
         {
-            string path = base.ScriptExists(a_script_name) ? null : FindFile(a_script_name);
-            if (path == null)
-                return base.ReadScript(a_script_name, out a_reader_name);
-            a_reader_name = path;
-            return File.ReadAllBytes(path);
+            a_reader_name = a_found;
+            return File.ReadAllBytes(a_found);
         }
 
         private string FindFile(string a_script_name)

@@ -33,20 +33,42 @@ namespace Telvovio.Support.AdtScriptSourceManager
 
         public string MainFileScriptName { get; protected set; }
 
-        public virtual bool ScriptExists(string a_script_name)
+        public bool ScriptExists(string a_script_name)
         {
-            return _files.ContainsKey(a_script_name);
+            return _files.ContainsKey(a_script_name) || FindOwnScript(a_script_name) != null;
         }
 
         /// <summary>
-        /// The script's bytes and the name its reader reports.
+        /// Where a derived manager's own source holds the script; null when it does not.
         /// </summary>
-        protected virtual byte[] ReadScript(string a_script_name, out string a_reader_name)
+        protected virtual string FindOwnScript(string a_script_name)
         {
-            if (!_files.ContainsKey(a_script_name))
+            return null;
+        }
+
+        /// <summary>
+        /// The bytes of a script found by FindOwnScript, and the name its reader reports.
+        /// </summary>
+        protected virtual byte[] ReadOwnScript(string a_script_name, string a_found, out string a_reader_name)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// The script's bytes and the name its reader reports: from memory first, then from the
+        /// manager's own source.
+        /// </summary>
+        private byte[] ReadScript(string a_script_name, out string a_reader_name)
+        {
+            if (_files.ContainsKey(a_script_name))
+            {
+                a_reader_name = a_script_name;
+                return Encoding.UTF8.GetBytes(_files[a_script_name]);
+            }
+            string found = FindOwnScript(a_script_name);
+            if (found == null)
                 throw new GAdtInvalidScriptException(21370034, 21300096, null, a_script_name);
-            a_reader_name = a_script_name;
-            return Encoding.UTF8.GetBytes(_files[a_script_name]);
+            return ReadOwnScript(a_script_name, found, out a_reader_name);
         }
 
         public IGAdtScriptReader MakeAdtScriptReader(string a_script_name)

@@ -28,18 +28,15 @@ namespace Telvovio.Support.AdtScriptSourceManager
             get { return "resource"; }
         }
 
-        public override bool ScriptExists(string a_script_name)
+        protected override string FindOwnScript(string a_script_name)
         {
-            return base.ScriptExists(a_script_name) || FindResource(a_script_name) != null;
+            return FindResource(a_script_name);
         }
 
-        protected override byte[] ReadScript(string a_script_name, out string a_reader_name)
+        protected override byte[] ReadOwnScript(string a_script_name, string a_found, out string a_reader_name)
         {
-            string resource = base.ScriptExists(a_script_name) ? null : FindResource(a_script_name);
-            if (resource == null)
-                return base.ReadScript(a_script_name, out a_reader_name);
             a_reader_name = a_script_name;
-            using (Stream s = _assembly.GetManifestResourceStream(resource))
+            using (Stream s = _assembly.GetManifestResourceStream(a_found))
             using (MemoryStream ms = new MemoryStream())
             {
                 s.CopyTo(ms);

@@ -194,23 +194,24 @@ namespace Telvovio.Support.EvaluationEngine
 
         private Func<object> ParseAdd()
         {
-            Func<object> left = ParseMul();
-            while (Peek() == "+" || Peek() == "-")
-            {
-                string op = _tokens[_pos++];
-                Func<object> l = left, r = ParseMul();
-                left = () => Arithmetic(op, l(), r());
-            }
-            return left;
+            return ParseArithmetic(ParseMul, "+", "-");
         }
 
         private Func<object> ParseMul()
         {
-            Func<object> left = ParseUnary();
-            while (Peek() == "*" || Peek() == "/")
+            return ParseArithmetic(ParseUnary, "*", "/");
+        }
+
+        /// <summary>
+        /// Operands read by a_next, joined left to right by a_op1 or a_op2.
+        /// </summary>
+        private Func<object> ParseArithmetic(Func<Func<object>> a_next, string a_op1, string a_op2)
+        {
+            Func<object> left = a_next();
+            while (Peek() == a_op1 || Peek() == a_op2)
             {
                 string op = _tokens[_pos++];
-                Func<object> l = left, r = ParseUnary();
+                Func<object> l = left, r = a_next();
                 left = () => Arithmetic(op, l(), r());
             }
             return left;
