@@ -171,12 +171,12 @@ namespace Telvovio.Support.ScriptEngine
                                         lResult.Add(kvp.Key, GInt64.Parse(lGdbType.DbValue));
                                         break;
                                     case VTYPE.vODATE:
-                                        // The direct cast requires DbValue to be a boxed DateTime;
-                                        // any other type throws InvalidCastException here.
-                                        lResult.Add(kvp.Key, new GDate((DateTime) lGdbType.DbValue));
+                                        // The direct cast requires DbValue to be a boxed DateTime or
+                                        // null; any other type throws InvalidCastException here.
+                                        lResult.Add(kvp.Key, new GDate((DateTime?) lGdbType.DbValue));
                                         break;
                                     case VTYPE.vODATETIME:
-                                        lResult.Add(kvp.Key, new GDateTime((DateTime) lGdbType.DbValue));
+                                        lResult.Add(kvp.Key, new GDateTime((DateTime?) lGdbType.DbValue));
                                         break;
                                     case VTYPE.vONUMERIC:
                                         lResult.Add(kvp.Key, GDecimal.Parse(lGdbType.DbValue));
@@ -282,10 +282,10 @@ namespace Telvovio.Support.ScriptEngine
                                         lResult.Add(kvp.Key, GInt64.Parse(lGdbType.DbValue));
                                         break;
                                     case VTYPE.vODATE:
-                                        lResult.Add(kvp.Key, new GDate((DateTime) lGdbType.DbValue));
+                                        lResult.Add(kvp.Key, new GDate((DateTime?) lGdbType.DbValue));
                                         break;
                                     case VTYPE.vODATETIME:
-                                        lResult.Add(kvp.Key, new GDateTime((DateTime) lGdbType.DbValue));
+                                        lResult.Add(kvp.Key, new GDateTime((DateTime?) lGdbType.DbValue));
                                         break;
                                     case VTYPE.vONUMERIC:
                                         lResult.Add(kvp.Key, GDecimal.Parse(lGdbType.DbValue));

@@ -98,7 +98,9 @@ namespace Telvovio.Support.EvaluationEngine
             Constants.Clear();
             foreach (KeyValuePair<string, object> s in a_symbols)
             {
-                if (s.Key.StartsWith("Con.", StringComparison.OrdinalIgnoreCase))
+                if (s.Key.StartsWith("Con._csa", StringComparison.OrdinalIgnoreCase) || s.Key.StartsWith("Con._csn", StringComparison.OrdinalIgnoreCase))
+                    Constants[s.Key] = (s.Value as string)?.Replace("''", "'") ?? s.Value;
+                else if (s.Key.StartsWith("Con.", StringComparison.OrdinalIgnoreCase))
                     Constants[s.Key] = s.Value;
             }
         }

@@ -1,6 +1,3 @@
-using System;
-using System.Globalization;
-
 namespace Telvovio.General
 {
     public class GString : IGDbType
@@ -15,12 +12,6 @@ namespace Telvovio.General
         public object DbValue
         {
             get { return Value; }
-        }
-
-        public static GString Parse(object a_value)
-        {
-            object value = a_value is IGDbType ? ((IGDbType)a_value).DbValue : a_value;
-            return new GString(value == null || value is DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override string ToString()

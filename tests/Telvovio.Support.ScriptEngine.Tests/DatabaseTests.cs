@@ -52,12 +52,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
         {
             GScriptEngine engine = TestUtil.Connected("--##ERROR IGNORE;;\ndrop table t_cmd;;\n--##ERROR STOP;;\ncreate table t_cmd (id int, name varchar(20));;\n"
                 + "insert into t_cmd values (:Var.x, 'it''s') -- first row\n;;\ninsert into t_cmd values (:VAL.(Var.x + 1), \"b\");;\n"
-                + "--##LET Var.ins = Var.last_sql_cmd;;\nupdate t_cmd set name = 'u' where id >= :Var.x;;\n--##LET Var.upd = Var.sqlnrows;;\n"
+                + "--##LET Var.ins = Var.last_sql_cmd;;\n--##LET Var.sq = (select name from t_cmd where name = 'it''s');;\nupdate t_cmd set name = 'u' where id >= :Var.x;;\n--##LET Var.upd = Var.sqlnrows;;\n"
                 + "delete from t_cmd where id = 6;;\n--##LET Var.del = Var.sqlnrows;;\n--##LET Var.n = (select count(*) from t_cmd);;\ndrop table t_cmd;;\n");
             engine.AdtEvalEng.SetVar("Var.x", 5);
 
             Assert.True(engine.Run());
             Assert.Equal("insert into t_cmd values (@Bin_cv000001, \"b\")", engine.AdtEvalEng.GetVar("Var.ins"));
+            Assert.Equal("it's", engine.AdtEvalEng.GetVar("Var.sq"));
             Assert.Equal(2, engine.AdtEvalEng.GetVar("Var.upd"));
             Assert.Equal(1, engine.AdtEvalEng.GetVar("Var.del"));
             Assert.Equal(1L, engine.AdtEvalEng.GetVar("Var.n"));

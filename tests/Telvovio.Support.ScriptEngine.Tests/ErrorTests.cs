@@ -12,10 +12,10 @@ namespace Telvovio.Support.ScriptEngine.Tests
         [Fact]
         public void Throw_lands_in_catch_and_a_clean_try_skips_it()
         {
-            Dictionary<string, object> result = GScriptEngine.Run("--##DEFINE Var.r vOTXT;;\n--##TRY\n--##THROW('boom');;\n--##LET Var.r = 'not reached';;\n"
+            Dictionary<string, object> result = GScriptEngine.Run("--##DEFINE Var.r vOTXT;;\n--##TRY\n--##THROW('can''t');;\n--##LET Var.r = 'not reached';;\n"
                 + "--##CATCH(e)\n--##LET Var.r = Var.e;;\n--##ENDTRY\n--##TRY\n--##LET Var.r = Var.r + '+ok';;\n--##CATCH(e)\n--##LET Var.r = 'caught';;\n--##ENDTRY\n",
                 new Dictionary<string, object>());
-            Assert.Equal("boom+ok", result["r"]);
+            Assert.Equal("can't+ok", result["r"]);
 
             GAdtException exc = Assert.Throws<GAdtException>(() => GScriptEngine.Run("--##THROW('alone');;\n--##LET Var.x = 1;;\n", null));
             Assert.Equal("alone", exc.AdtErrText);

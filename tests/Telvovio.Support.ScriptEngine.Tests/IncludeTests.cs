@@ -48,7 +48,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         {
             string dir = TestUtil.TempDir(("file.adt", "--##RETURN(7);;\n"));
             GScriptEngine engine = TestUtil.Engine(("main.adt",
-                "--## LoadScript('dyn.adt', '', '--##RETURN(42);;');;\n--##LET Var.v = INCLUDE('dyn.adt');;\n"
+                "--## LoadScript('dyn.adt', '', '--##RETURN(''from memory'');;');;\n--##LET Var.v = INCLUDE('dyn.adt');;\n"
                 + "--##LET Var.u1 = UnLoadScript('dyn.adt');;\n--##LET Var.u2 = UnLoadScript('dyn.adt');;\n"
                 + "--## LoadScript('f.adt', @(file));;\n--##LET Var.f = INCLUDE('f.adt');;\n"
                 + "--##LET Var.author = VarReadFromSql('hdr.adt', 'author');;\n--##LET Var.copy = GetFile('hdr.adt');;\n"),
@@ -56,7 +56,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             engine.AdtEvalEng.SetVar("Var.file", "'" + Path.Combine(dir, "file.adt") + "'");
 
             Assert.True(engine.Run());
-            Assert.Equal(42, engine.AdtEvalEng.GetVar("Var.v"));
+            Assert.Equal("from memory", engine.AdtEvalEng.GetVar("Var.v"));
             Assert.Equal(true, engine.AdtEvalEng.GetVar("Var.u1"));
             Assert.Equal(false, engine.AdtEvalEng.GetVar("Var.u2"));
             Assert.Equal(7, engine.AdtEvalEng.GetVar("Var.f"));

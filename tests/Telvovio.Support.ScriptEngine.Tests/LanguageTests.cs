@@ -116,7 +116,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
         public void File_forms_run_a_script_from_disk()
         {
             string file = Path.Combine(TestUtil.TempDir(("main.adt", File.ReadAllText(Path.Combine(TestUtil.SourceDir, "Scripts", "res_main.adt")))), "main.adt");
-            Dictionary<string, object> expected = new Dictionary<string, object> { { "total", 3 }, { "text_out", null } };
+            Dictionary<string, object> expected = new Dictionary<string, object> { { "total", 3 }, { "text_out", null }, { "when", null }, { "when_t", null } };
 
             Assert.Equal(expected, GScriptEngine.Run(file, null, new Dictionary<string, object> { { "a", 2 } }));
             Assert.Equal(expected, GScriptEngine.RunScriptFile(file, null, new Dictionary<string, object> { { "a", 2 } }, new object()));
@@ -128,7 +128,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
             DataTable table = new DataTable();
             string file = Path.Combine(TestUtil.TempDir(("typed.adt",
                 "--##ZUDPARAM Var.d vODATE;;\n--##ZUDPARAM Var.dt vODATETIME;;\n--##ZUDPARAM Var.pic vOPICTURE;;\n--##ZUDPARAM Var.tab vOTABLE;;\n"
-                + "--##DEFINE Var.s vOTXT;;\n--##DEFINE Var.i2 vOINT2;;\n--##DEFINE Var.i4 vOINT4;;\n--##DEFINE Var.i24 vOINT2_4;;\n"
+                + "--##DEFINE Var.nd vODATE;;\n--##DEFINE Var.ndt vODATETIME;;\n--##DEFINE Var.s vOTXT;;\n--##DEFINE Var.i2 vOINT2;;\n--##DEFINE Var.i4 vOINT4;;\n--##DEFINE Var.i24 vOINT2_4;;\n"
                 + "--##DEFINE Var.i8 vOINT8;;\n--##DEFINE Var.num vONUMERIC;;\n--##DEFINE Var.b vOBOOL;;\n"
                 + "--##LET Var.s = Var.i;;\n--##LET Var.i2 = Var.i;;\n--##LET Var.i4 = Var.i * 1.0;;\n--##LET Var.i24 = Var.i;;\n"
                 + "--##LET Var.i8 = Var.i * 10000000000;;\n--##LET Var.num = Var.i / 2;;\n--##LET Var.b = Var.i > 1;;\n")), "typed.adt");
@@ -150,6 +150,8 @@ namespace Telvovio.Support.ScriptEngine.Tests
             Assert.Equal(now, Assert.IsType<GDateTime>(result["dt"]).DbValue);
             Assert.Equal(new byte[] { 1, 2 }, Assert.IsType<GBlob>(result["pic"]).DbValue);
             Assert.Same(table, Assert.IsType<GTable>(result["tab"]).DbValue);
+            Assert.Null(Assert.IsType<GDate>(result["nd"]).DbValue);
+            Assert.Null(Assert.IsType<GDateTime>(result["ndt"]).DbValue);
         }
 
         [Fact]
@@ -161,6 +163,8 @@ namespace Telvovio.Support.ScriptEngine.Tests
             Dictionary<string, IGDbType> typed = GScriptEngine.Run(assembly, ns, "Scripts", "res_main.adt", null, new Dictionary<string, IGDbType> { { "a", new GInt32(4) } });
             Assert.Equal(5, typed["total"].DbValue);
             Assert.Null(typed["text_out"].DbValue);
+            Assert.Null(Assert.IsType<GDate>(typed["when"]).DbValue);
+            Assert.Null(Assert.IsType<GDateTime>(typed["when_t"]).DbValue);
 
             Func<string, object> verze = revize => GScriptEngine.Run(assembly, ns, "Scripts", "res_revize.adt", (Telvovio.Support.Database.GDatabase)null, new Dictionary<string, IGDbType>(), new GGdtContextData { revize = revize })["v"].DbValue;
             Assert.Equal("5.2.3", verze("5.2.3.1234"));

@@ -91,7 +91,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 Assert.Equal(expected, texts);
                 Assert.Equal(manager.ScriptSource, engine.AdtEvalEng.GetVar("Var.script_source"));
             }
-            Assert.Equal(4, expected.Count);
+            Assert.Equal(6, expected.Count);
             Assert.Equal("disk.adt", new GScriptEngine(disk, disk.MakeAdtScriptReader(disk.MainFileScriptName), CancellationToken.None).AdtEvalEng.GetVar("Var.file_name"));
         }
     }
