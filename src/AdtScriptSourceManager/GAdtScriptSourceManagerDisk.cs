@@ -21,18 +21,13 @@ namespace Telvovio.Support.AdtScriptSourceManager
             get { return "file"; }
         }
 
-        protected override string FindOwnScript(string a_script_name)
-        {
-            return FindFile(a_script_name);
-        }
-
         protected override byte[] ReadOwnScript(string a_script_name, string a_found, out string a_reader_name)
         {
             a_reader_name = a_found;
             return File.ReadAllBytes(a_found);
         }
 
-        private string FindFile(string a_script_name)
+        protected override string FindOwnScript(string a_script_name)
         {
             if (File.Exists(a_script_name))
                 return Path.GetFullPath(a_script_name);

@@ -28,11 +28,6 @@ namespace Telvovio.Support.AdtScriptSourceManager
             get { return "resource"; }
         }
 
-        protected override string FindOwnScript(string a_script_name)
-        {
-            return FindResource(a_script_name);
-        }
-
         protected override byte[] ReadOwnScript(string a_script_name, string a_found, out string a_reader_name)
         {
             a_reader_name = a_script_name;
@@ -44,7 +39,7 @@ namespace Telvovio.Support.AdtScriptSourceManager
             }
         }
 
-        private string FindResource(string a_script_name)
+        protected override string FindOwnScript(string a_script_name)
         {
             return _assembly.GetManifestResourceNames().FirstOrDefault(r => string.Equals(r, _prefix + a_script_name, StringComparison.OrdinalIgnoreCase));
         }
