@@ -543,9 +543,9 @@ namespace Telvovio.Support.ScriptEngine
                     }
                     else if (IsFirstCharForSqlCommand(c))//# Musí být až po podmínce pro #
                     {
-                        // SQL commands start at the current stream position, without the peek
-                        // adjustment that directives use.
-                        command_start_position = _AdtScriptReader.stream_position;
+                        // SQL commands start at the position taken before their first character
+                        // was read, without the peek adjustment that directives use.
+                        command_start_position = start_stream_pos;
 
                         // The first character has already been read, so the column is moved back
                         // by one.
@@ -1095,7 +1095,6 @@ namespace Telvovio.Support.ScriptEngine
                         {
                             ret_command_text.Append(":");
                             ret_command_text.Append(string_value);
-                            ret_command_text.Append(c);
                             argument_start = false;
                             string_const_start = false;
                             string_constant_in_constant = false;
@@ -1103,6 +1102,9 @@ namespace Telvovio.Support.ScriptEngine
                             fc = false;
                             comment = false;
                             string_value = "";
+                            // The character after the name is handled again, so a ';' still ends
+                            // the command.
+                            reread_c = true;
                         }
                         else if (argument_start && IsFirstCharForArgumentName(c))
                         {
@@ -1264,6 +1266,12 @@ namespace Telvovio.Support.ScriptEngine
                             {
                                 lastc = c;
                                 _AdtScriptReader.Read();
+                            }
+                            // The last character of a script that ends without a separator still
+                            // belongs to the command.
+                            else if (c != ';' && !char.IsWhiteSpace(c))
+                            {
+                                ret_command_text.Append(c);
                             }
                             break;
                         }

@@ -216,7 +216,7 @@ namespace Telvovio.Support.ScriptEngine
             // fall that far behind, which keeps reading of the script in step with execution.
             BlockingCollection<GAdtCommand> v_fronta_prikazu = new BlockingCollection<GAdtCommand>(100);
 
-            CancellationTokenSource v_cancel_source = CancellationTokenSource.CreateLinkedTokenSource(Cancelation_token);
+            using CancellationTokenSource v_cancel_source = CancellationTokenSource.CreateLinkedTokenSource(Cancelation_token);
 
             // The text after START is the thread count, for example "MULTITASK START 4" gives 4
             // workers; a missing or non-numeric value keeps 16, and anything outside 1 to 32 falls
@@ -249,7 +249,7 @@ namespace Telvovio.Support.ScriptEngine
 
                                 if (command != null)
                                 {
-                                    if (!Cancelation_token.IsCancellationRequested)
+                                    if (!v_cancel_source.IsCancellationRequested)
                                     {
 
                                         // The matching MULTITASK STOP ends the block and is not
@@ -266,12 +266,12 @@ namespace Telvovio.Support.ScriptEngine
                                             // cancellation token so a command that is already
                                             // running can observe cancellation too.
                                             command.cancel_token = Cancelation_token;
-                                            ch.Add(command, Cancelation_token);
+                                            ch.Add(command, v_cancel_source.Token);
                                         }
                                     }
                                 }
 
-                            } while (continue_ && command != null && !Cancelation_token.IsCancellationRequested);
+                            } while (continue_ && command != null && !v_cancel_source.IsCancellationRequested);
                             #endregion
 
                             // CompleteAdding must run on every exit path of the producer,
@@ -282,6 +282,11 @@ namespace Telvovio.Support.ScriptEngine
                         catch (OperationCanceledException)
                         {
                             v_fronta_prikazu.CompleteAdding();
+                        }
+                        catch (Exception)
+                        {
+                            v_fronta_prikazu.CompleteAdding();
+                            throw;
                         }
 
                         return pocet_prikazu;
@@ -340,7 +345,7 @@ namespace Telvovio.Support.ScriptEngine
                                                 // completes would keep every worker waiting.
                                                 foreach (GAdtCommand item in v_fronta_prikazu.GetConsumingEnumerable(Cancelation_token))
                                                 {
-                                                    if (Cancelation_token.IsCancellationRequested)
+                                                    if (v_cancel_source.IsCancellationRequested)
                                                         return;
 
                                                     item.task_id = adtEvalEng_child.task_id;
@@ -357,8 +362,9 @@ namespace Telvovio.Support.ScriptEngine
                                                     if (!_continue)
                                                     {
                                                         // A command returning false cancels the linked
-                                                        // source; this does not stop the producer or the
-                                                        // other workers, which check only Cancelation_token.
+                                                        // source, which stops the producer and the other
+                                                        // workers, and ends the script after the block.
+                                                        returnValue = false;
                                                         v_cancel_source.Cancel();
                                                         return;
                                                     }

@@ -38,9 +38,7 @@ namespace Telvovio.Support.ScriptEngine
             bool do_retry = false;
             bool is_retry;
             // Caps the reconnect attempts for one command at three. Once the count reaches zero, a
-            // category 3660 error still loops back but runs the command again without
-            // reconnecting. Ending that loop relies on a later pass succeeding or failing some
-            // other way.
+            // category 3660 error goes to the normal error handling.
             int retry_count = 3;
 
             // Each pass runs the command once. A pass repeats when a connection-loss retry is
@@ -160,9 +158,10 @@ namespace Telvovio.Support.ScriptEngine
                             && GDBException.IsSqlError(exc))
                         {
                             GDBException exc_db = new GDBException(context: 21370085, code: 21300081, connection_db_type: Database.Setup.ActiveDatabase, ex: exc);
-                            // Only category 3660 triggers the reconnect-and-retry path. Every
-                            // other SQL error falls through to normal error handling.
-                            if ((int)exc_db.exceptionCategory.GetValueOrDefault() == 3660)
+                            // Only category 3660 triggers the reconnect-and-retry path, while
+                            // attempts are left. Every other SQL error falls through to normal
+                            // error handling.
+                            if ((int)exc_db.exceptionCategory.GetValueOrDefault() == 3660 && retry_count > 0)
                             {
                                 do_retry = true;
                                 // is_retry keeps the do-while looping. do_retry makes the next
@@ -486,7 +485,7 @@ namespace Telvovio.Support.ScriptEngine
 
                                     // Always rethrows after logging. The display is informational
                                     // only and cannot resume the script.
-                                    throw;
+                                    throw exc;
                                     #endregion hard error command execption
                                 }
                                 else

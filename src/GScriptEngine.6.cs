@@ -345,9 +345,8 @@ namespace Telvovio.Support.ScriptEngine
                 }
                 return vrat;
             }
-            // Any non-boolean result is a type error. A null result has no type here, so this line
-            // throws only for non-null values.
-            throw new GAdtInvalidTypeException(-131999, 21300084, a_prikaz, b.GetType().ToString());
+            // Any non-boolean result is a type error. A null result has no type to name.
+            throw new GAdtInvalidTypeException(-131999, 21300084, a_prikaz, b?.GetType().ToString());
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Telvovio.Support.Database;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
@@ -70,6 +71,23 @@ namespace Telvovio.Support.ScriptEngine.Tests
 
             Exception exc = Assert.ThrowsAny<Exception>(() => TestUtil.Connected("--##MULTITASK START 2;;\ninsert into t_missing values (1);;\n--##MULTITASK STOP;;\n").Run());
             Assert.Equal(-1146, ((GDBException)exc).SqlErrNumber);
+
+            // RETURN in a worker stops the block, also with the queue full, and the script after
+            // it; a read error ends the block with that error.
+            script = new StringBuilder("--##MULTITASK START 1;;\n--##RETURN;;\n");
+            for (int i = 0; i < 150; i++)
+                script.Append("--##LET Var.i = 1;;\n");
+            engine = TestUtil.Engine(("main.adt", script + "--##MULTITASK STOP;;\n--##LET Var.after = 1;;\n"));
+            Task<bool> returning = Task.Run(() => engine.Run());
+            Assert.True(returning.Wait(30000));
+            Assert.False(returning.Result);
+            Assert.False(engine.AdtEvalEng.TestVar("Var.after"));
+
+            engine = TestUtil.Engine(("main.adt", "--##MULTITASK START 2;;\n--##LET Var.i = 1;;\n--#FOO x;;\n--##MULTITASK STOP;;\n"));
+            engine.OnDisplayRequred = r => new GAdtDisplayResponse();
+            Task<Exception> failing = Task.Run(() => Record.Exception(() => engine.Run()));
+            Assert.True(failing.Wait(30000));
+            Assert.IsType<GAdtInvalidSyntaxException>(failing.Result);
         }
     }
 }

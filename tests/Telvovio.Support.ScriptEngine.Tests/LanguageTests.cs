@@ -87,6 +87,7 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 + "--##LET Var.s = Var.s + Var.j + 'č';;\n--##END_LOOP\n--##LET Var.s = Var.s + '!';;\n");
 
             Assert.Equal("1č3č4č!", result["s"]);
+            Assert.Throws<GAdtInvalidTypeException>(() => Run("--##DEFINE Var.b vOBOOL;;\n--##DO_WHILE Var.b LOOP\n--##END_LOOP\n"));
         }
 
         [Fact]

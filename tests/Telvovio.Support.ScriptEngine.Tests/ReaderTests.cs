@@ -24,10 +24,11 @@ namespace Telvovio.Support.ScriptEngine.Tests
         public void Script_is_read_into_directives_and_sql_with_symbols()
         {
             string script = "--##LET Var.x = 1;;\n--##IF Var.x = 1 THEN\n--##DO_WHILE Var.x < 3 LOOP\n--##END_LOOP\n--##ELSE\n--##ENDIF\n"
-                + "--##TRY\n--##CATCH(e)\n--##ENDTRY\ninsert into t -- note\n values (:Var.x, 'a');;\nselect N'b', \"c\", :VAL.(Var.x + 1) from t;;\n";
+                + "--##TRY\n--##CATCH(e)\n--##ENDTRY\ninsert into t -- note\n values (:Var.x, 'a');;\nselect N'b', \"c\", :VAL.(Var.x + 1) from t;;\n"
+                + "select :Vab;;\nselect 12";
             List<GAdtCommand> commands = ReadAll(TestUtil.Engine(("main.adt", script)));
 
-            Assert.Equal(new[] { "LET", "IF", "WHILE", "ENDLOOP", "ELSE", "ENDIF", "TRY", "CATCH", "ENDTRY", "INSERT", "SELECT" }, commands.ConvertAll(c => c.command_type));
+            Assert.Equal(new[] { "LET", "IF", "WHILE", "ENDLOOP", "ELSE", "ENDIF", "TRY", "CATCH", "ENDTRY", "INSERT", "SELECT", "SELECT", "SELECT" }, commands.ConvertAll(c => c.command_type));
             Assert.All(commands.GetRange(0, 9), c => Assert.Equal(CommandBaseTypeEnum.AdtCommand, c.command_base_type));
             Assert.Equal("--##IF Var.x = 1 THEN", commands[1].command_text);
             Assert.Equal("--##DO_WHILE Var.x < 3 LOOP", commands[2].command_text);
@@ -43,6 +44,10 @@ namespace Telvovio.Support.ScriptEngine.Tests
             GAdtCommand select = commands[10];
             Assert.Equal("select NCon._csn00001, Con._csu00002, Bin._cv000001 from t", select.command_text);
             Assert.Equal("VAL.(Var.x + 1)", select.symbols["Bin._cv000001"]);
+            // A three-letter name after ':' stays text and the ';;' after it still ends the
+            // command; the last command needs no separator and keeps its last character.
+            Assert.Equal("select :Vab", commands[11].command_text);
+            Assert.Equal("select 12", commands[12].command_text);
         }
 
         [Fact]

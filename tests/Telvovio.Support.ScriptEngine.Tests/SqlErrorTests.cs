@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Telvovio.Support.Database;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
@@ -63,6 +64,11 @@ namespace Telvovio.Support.ScriptEngine.Tests
                 Assert.True(engine.Run());
             }
             Assert.NotEqual(Convert.ToInt64(engine.AdtEvalEng.GetVar("Var.cid")), Convert.ToInt64(engine.AdtEvalEng.GetVar("Var.cid2")));
+
+            // A command that loses its connection each time fails after the reconnects are used up.
+            Task<Exception> killing = Task.Run(() => Record.Exception(() => TestUtil.Connected("kill connection_id();;\n").Run()));
+            Assert.True(killing.Wait(30000));
+            Assert.IsType<GDBException>(killing.Result);
         }
 
         [Fact]
