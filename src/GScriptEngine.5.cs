@@ -59,10 +59,10 @@ namespace Telvovio.Support.ScriptEngine
                     _AdtEvalEng.LogSqlError(new GAdtSqlNoConnectException(21300183, a_prikaz), "Bylo detekováno nenadálé ukončení DB připojení");
 
                     // execute code
-                    _AdtEvalEng.Database.EmergencyRestoreConnect();
+                    a_AdtEvalEng.Database.EmergencyRestoreConnect();
 
                     // log results
-                    if (_AdtEvalEng.Database.Connected)
+                    if (a_AdtEvalEng.Database.Connected)
                     {
                         _AdtEvalEng.LogError("Pokus o nouzové obnovení DB připojení byl úspěšný.");
                     }

@@ -69,6 +69,13 @@ namespace Telvovio.Support.ScriptEngine.Tests
             Task<Exception> killing = Task.Run(() => Record.Exception(() => TestUtil.Connected("kill connection_id();;\n").Run()));
             Assert.True(killing.Wait(30000));
             Assert.IsType<GDBException>(killing.Result);
+
+            // A MULTITASK worker restores its own connection, and the caller's open work stays.
+            engine = TestUtil.Connected("create or replace table t_once (id int);;\ncreate or replace table t_keep (id int);;\n"
+                + "create or replace procedure p_once() begin if not exists (select 1 from t_once) then insert into t_once values (1); kill connection_id(); end if; end;;\n"
+                + "insert into t_keep values (1);;\n--##MULTITASK START 1;;\ncall p_once();;\n--##MULTITASK STOP;;\n--##LET Var.kept = (select count(*) from t_keep);;\n");
+            Assert.True(engine.Run());
+            Assert.Equal(1L, engine.AdtEvalEng.GetVar("Var.kept"));
         }
 
         [Fact]
