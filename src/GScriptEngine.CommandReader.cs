@@ -27,7 +27,7 @@ namespace Telvovio.Support.ScriptEngine
             string string_value = "";
             string argument_expression = "";
             string tmp_symbol_name = "";
-            int bin_length = 0;
+            int symbol_number = 0;
             char c = ' ';
             char? nextc = null;
             char? lastc = null;
@@ -905,13 +905,13 @@ namespace Telvovio.Support.ScriptEngine
                                     // consecutive per kind. For example, with m_symbol_size 10 and
                                     // two earlier symbols, a single-quoted string becomes
                                     // "Con._csa000003".
-                                    bin_length = symbols.Count + 1;
+                                    symbol_number = symbols.Count + 1;
                                     // The prefix records the quoting: _csn for N'…', _csa for '…'
                                     // and _csu for "…". The evaluator can then rebuild the
                                     // literal.
-                                    if (string_const_with_N) tmp_symbol_name = "Con._csn" + bin_length.ToString().PadLeft(m_symbol_size - 4, '0');
-                                    else if (string_constant_sign == '\'') tmp_symbol_name = "Con._csa" + bin_length.ToString().PadLeft(m_symbol_size - 4, '0');
-                                    else tmp_symbol_name = "Con._csu" + bin_length.ToString().PadLeft(m_symbol_size - 4, '0');
+                                    if (string_const_with_N) tmp_symbol_name = "Con._csn" + symbol_number.ToString().PadLeft(m_symbol_size - 4, '0');
+                                    else if (string_constant_sign == '\'') tmp_symbol_name = "Con._csa" + symbol_number.ToString().PadLeft(m_symbol_size - 4, '0');
+                                    else tmp_symbol_name = "Con._csu" + symbol_number.ToString().PadLeft(m_symbol_size - 4, '0');
                                     string_const_with_N = false;
                                     string u_string_value = "";//# Unescaped
                                     // Undoes the ~ escapes: "~~" becomes "~", and "~r", "~n" and
@@ -1337,9 +1337,9 @@ namespace Telvovio.Support.ScriptEngine
                                 // The comment text up to the line end becomes a symbol. The
                                 // newline that ended it is appended after the symbol, to keep the
                                 // line layout.
-                                bin_length = symbols.Count + 1;
-                                if(comment_zistit) tmp_symbol_name = "Com._cp" + bin_length.ToString().PadLeft(m_symbol_size - 3, '0');
-                                else tmp_symbol_name = "Com._cc" + bin_length.ToString().PadLeft(m_symbol_size - 3, '0');
+                                symbol_number = symbols.Count + 1;
+                                if(comment_zistit) tmp_symbol_name = "Com._cp" + symbol_number.ToString().PadLeft(m_symbol_size - 3, '0');
+                                else tmp_symbol_name = "Com._cc" + symbol_number.ToString().PadLeft(m_symbol_size - 3, '0');
                                 symbols.Add(tmp_symbol_name, string_value);
                                 ret_command_text.Append(tmp_symbol_name);
                                 ret_command_text.Append(c);

@@ -16,7 +16,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Spustí provádění příkazu LET
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Let(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -41,15 +41,15 @@ namespace Telvovio.Support.ScriptEngine
                 // constant or a read-only system variable fails with no side effects.
                 if (a_AdtEvalEng.IsConstant(p)) {
                     _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do konstanty " + p + ".");
-                    var wissl = new GAdtInvalidSyntaxException(21370149, 21300216, a_prikaz, p);
-                    wissl.HardError = true;
-                    throw wissl;
+                    var ex = new GAdtInvalidSyntaxException(21370149, 21300216, a_prikaz, p);
+                    ex.HardError = true;
+                    throw ex;
                 }
                 if (a_AdtEvalEng.IsSystemVar(p)) {
                     _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do systémové proměnné " + p + ". Ta je určena pouze pro čtení.");
-                    var wissl = new GAdtInvalidSyntaxException(21370150, 21300217, a_prikaz, p);
-                    wissl.HardError = true;
-                    throw wissl; 
+                    var ex = new GAdtInvalidSyntaxException(21370150, 21300217, a_prikaz, p);
+                    ex.HardError = true;
+                    throw ex; 
                 }
                 // Assigning an SQL system variable or an undefined variable is still allowed. It
                 // is only logged as a warning in the VRT_GOPAL and VRT_SQL_SELECT run types.
@@ -86,9 +86,9 @@ namespace Telvovio.Support.ScriptEngine
                 // The included script must return exactly one value per output variable. For
                 // example, two values for "a, b, c" is a hard error.
                 if (vyst.Count != proms_vyst.Length) {
-                    var wissl = new GAdtInvalidArgumentException(21370074, 21300115, a_prikaz, vyst.Count.ToString(), proms_vyst.Length.ToString());
-                    wissl.HardError = true;
-                    throw wissl;
+                    var ex = new GAdtInvalidArgumentException(21370074, 21300115, a_prikaz, vyst.Count.ToString(), proms_vyst.Length.ToString());
+                    ex.HardError = true;
+                    throw ex;
                 }
 
                 /// Přenos výstupních hodnot do proměnných
@@ -155,10 +155,10 @@ namespace Telvovio.Support.ScriptEngine
                         // For such a name, a connection variable that is still null gets an empty
                         // GAdtDataRow first, so the column assignment has a row to go into.
                         if (a_AdtEvalEng.TestVar(match_connection_name) && (a_AdtEvalEng.GetVarType(match_connection_name) == VTYPE.VTADODB_CONNECTION)) {
-                            var col_name = a_AdtEvalEng.GetVar(match_connection_name);
-                            if (col_name == null) {
-                                col_name = new GAdtDataRow();
-                                a_AdtEvalEng.SetVar(match_connection_name, col_name);
+                            var row = a_AdtEvalEng.GetVar(match_connection_name);
+                            if (row == null) {
+                                row = new GAdtDataRow();
+                                a_AdtEvalEng.SetVar(match_connection_name, row);
                             }
                         }
                     }
@@ -189,18 +189,18 @@ namespace Telvovio.Support.ScriptEngine
                 if (h is List<object>) {
                     List<object> h1 = (List<object>)h;
                     if (h1.Count != proms.Length) {
-                        var wissl = new GAdtInvalidArgumentException(21370072, 21300182, a_prikaz, h1.Count.ToString(), proms.Length.ToString());
-                        wissl.HardError = true;
-                        throw wissl;
+                        var ex = new GAdtInvalidArgumentException(21370072, 21300182, a_prikaz, h1.Count.ToString(), proms.Length.ToString());
+                        ex.HardError = true;
+                        throw ex;
                     }
                     for (int j = 0; j < h1.Count; j++) {
                         a_AdtEvalEng.SetVar(proms[j], h1[j]);
                     }
                 } else {
                     // A single value assigned to several targets is reported as a syntax error.
-                    var wissl = new GAdtInvalidSyntaxException(21370073, 21300114, a_prikaz, proms.Length.ToString(), "1");
-                    wissl.HardError = true;
-                    throw wissl;
+                    var ex = new GAdtInvalidSyntaxException(21370073, 21300114, a_prikaz, proms.Length.ToString(), "1");
+                    ex.HardError = true;
+                    throw ex;
                 }
             }
             return vrat;
@@ -210,7 +210,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz DEFINE
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private void Delej_Define(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -229,23 +229,23 @@ namespace Telvovio.Support.ScriptEngine
 
             // The name and type are embedded in quotes inside the expression text, so a quote
             // inside either of them changes the expression.
-            var retrieval_0 = "DefineVar( \"" + novy + "\", \"" + typ + "\" )";
+            var expression = "DefineVar( \"" + novy + "\", \"" + typ + "\" )";
             try {
-                a_AdtEvalEng.Evaluate(retrieval_0);
+                a_AdtEvalEng.Evaluate(expression);
             } catch (InvalidCastException innerEx) {
-                var wissl = new GAdtInvalidTypeException(21370141, 21300214, a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidTypeException(21370141, 21300214, a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             } catch (ArgumentException innerEx) {
-                var wissl = new GAdtInvalidArgumentException(21370142, 21300213, a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidArgumentException(21370142, 21300213, a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             } catch(GAdtInvalidArgumentException) {
                 throw;
             } catch (Exception innerEx) {
-                var wissl = new GAdtException(21370143, 21300212, this.GetAssembly(), a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtException(21370143, 21300212, this.GetAssembly(), a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             }
 
         }
@@ -253,7 +253,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz ZUDPARAM
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private void Delej_Zudparam(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz) {
             string novy = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "ZUDPARAM", false);
@@ -266,72 +266,72 @@ namespace Telvovio.Support.ScriptEngine
             novy = GStrFce.CutTo(novy, " ", false);
 
             // Same as DEFINE, but registers the name through DefineZudParam.
-            var retrieval_0 = "DefineZudParam( \"" + novy + "\", \"" + typ + "\" )";
+            var expression = "DefineZudParam( \"" + novy + "\", \"" + typ + "\" )";
             try {
-                a_AdtEvalEng.Evaluate(retrieval_0);
+                a_AdtEvalEng.Evaluate(expression);
             } catch (InvalidCastException innerEx) {
-                var wissl = new GAdtInvalidTypeException(21370148, 21300214, a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidTypeException(21370148, 21300214, a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             } catch (ArgumentException innerEx) {
-                var wissl = new GAdtInvalidArgumentException(21370147, 21300213, a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidArgumentException(21370147, 21300213, a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             } catch(GAdtInvalidArgumentException) {
                 throw;
             } catch (Exception innerEx) {
-                var wissl = new GAdtException(21370146, 21300212, this.GetAssembly(), a_prikaz, innerEx.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtException(21370146, 21300212, this.GetAssembly(), a_prikaz, innerEx.Message);
+                ex.HardError = true;
+                throw ex;
             }
         }
 
         /// <summary>
         /// Provede příkaz DO WHILE
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>        
         private bool Delej_While(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
             bool vrat = true;
-            string a = a_prikaz.command_text;
+            string text = a_prikaz.command_text;
 
             // The condition is the text after the --##DO_WHILE marker. The marker is searched in
             // an upper-cased copy, and the cut is taken from the original text, so the condition
             // keeps its case.
-            string tmp = GStrFce.CutFrom(a, a.ToUpper(), "--##DO_WHILE", false);
+            string condition = GStrFce.CutFrom(text, text.ToUpper(), "--##DO_WHILE", false);
 
-            if (!tmp.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase))
+            if (!condition.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase))
             {
-                throw new GAdtInvalidSyntaxException(-131999, 21300188, a_prikaz, tmp);
+                throw new GAdtInvalidSyntaxException(-131999, 21300188, a_prikaz, condition);
             }
             // Drops the trailing "LOOP", which the check above guarantees is there. For example,
             // "x < 3 LOOP" becomes "x < 3 ".
-            tmp = GStrFce.Left(tmp, tmp.Length - 4);
-            object b = null;
+            condition = GStrFce.Left(condition, condition.Length - 4);
+            object value = null;
             try
             {
-                b = a_AdtEvalEng.Evaluate(tmp);
+                value = a_AdtEvalEng.Evaluate(condition);
             }
             catch (InvalidCastException e)
             {
-                var wissl = new GAdtInvalidTypeException(21370140, 21300209, a_prikaz, e.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidTypeException(21370140, 21300209, a_prikaz, e.Message);
+                ex.HardError = true;
+                throw ex;
             }
             catch (ArgumentException e)
             {
-                var wissl = new GAdtInvalidArgumentException(21370139, 21300210, a_prikaz, e.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidArgumentException(21370139, 21300210, a_prikaz, e.Message);
+                ex.HardError = true;
+                throw ex;
             } catch (Exception e) {
                 throw new GAdtException(21370138, 21300211, a_prikaz, e.Message) { HardError = true };
             }
 
-            if (b is bool)
+            if (value is bool)
             {
                 //pokud vyraz neplati, hledej LOOP, jinak ne
-                if ((bool)b)
+                if ((bool)value)
                 {
                     // A true condition records this DO WHILE together with the current IF and TRY
                     // stacks, so that LOOP, EXIT and CONTINUE can rewind to it and restore the
@@ -346,13 +346,13 @@ namespace Telvovio.Support.ScriptEngine
                 return vrat;
             }
             // Any non-boolean result is a type error. A null result has no type to name.
-            throw new GAdtInvalidTypeException(-131999, 21300084, a_prikaz, b?.GetType().ToString());
+            throw new GAdtInvalidTypeException(-131999, 21300084, a_prikaz, value?.GetType().ToString());
         }
 
         /// <summary>
         /// Provede příkaz EXIT
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Exit(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -363,9 +363,9 @@ namespace Telvovio.Support.ScriptEngine
             {
                 // EXIT leaves the loop, so the saved IF and TRY stacks replace the current ones.
                 // This drops any IF or TRY blocks opened inside the loop body.
-                var t = _while_stack.Pop();
-                _if_stack = t._if_stack;
-                _try_stack = t._try_stack;
+                var wp = _while_stack.Pop();
+                _if_stack = wp._if_stack;
+                _try_stack = wp._try_stack;
             }
             // The flag stays set only while scanning for the loop end, and is cleared again right
             // after the scan.
@@ -378,7 +378,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz CONTINUE
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Continue(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -412,7 +412,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz LOOP
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>        
         private bool Delej_EndWhile(GAdtCommand a_prikaz)
         {
@@ -455,48 +455,48 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz DO IF
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_If(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
 
             bool vrat = true;
-            string a = a_prikaz.command_text;
+            string text = a_prikaz.command_text;
 
-            string tmp = GStrFce.CutFrom(a, a.ToUpper(), "--##IF", false);
+            string condition = GStrFce.CutFrom(text, text.ToUpper(), "--##IF", false);
             // Drops the last four characters of the text after the --##IF marker without checking
             // what they are.
-            tmp = GStrFce.Left(tmp, tmp.Length - 4);
-            object b = null;
+            condition = GStrFce.Left(condition, condition.Length - 4);
+            object value = null;
 
 
             try
             {
-                b = a_AdtEvalEng.Evaluate(tmp);
+                value = a_AdtEvalEng.Evaluate(condition);
             }
             catch (InvalidCastException e)
             {
-                var wissl = new GAdtInvalidTypeException(21370132, 21300203, a_prikaz, e.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidTypeException(21370132, 21300203, a_prikaz, e.Message);
+                ex.HardError = true;
+                throw ex;
             }
             catch (ArgumentException e)
             {
-                var wissl = new GAdtInvalidArgumentException(21370134, 21300205, a_prikaz, e.Message);
-                wissl.HardError = true;
-                throw wissl;
+                var ex = new GAdtInvalidArgumentException(21370134, 21300205, a_prikaz, e.Message);
+                ex.HardError = true;
+                throw ex;
             } catch (Exception e) {
                 throw new GAdtException(21370133, 21300204, a_prikaz, e.Message) { HardError = true };
             }
-            // A null condition is rejected before the bool test, because calling b.GetType() on
+            // A null condition is rejected before the bool test, because calling value.GetType() on
             // null below would fail.
-            if (b == null)
+            if (value == null)
             {
                 throw new GAdtInvalidTypeException(21370094, 21300194, a_prikaz);
             }
-            if (b is bool)
+            if (value is bool)
             {
-                if ((bool)b)
+                if ((bool)value)
                 {
                     _if_stack.Push(a_prikaz);
                 }
@@ -511,7 +511,7 @@ namespace Telvovio.Support.ScriptEngine
             }
             else
             {
-                throw new GAdtInvalidTypeException(-131998, 21300083, a_prikaz, b.GetType().ToString());
+                throw new GAdtInvalidTypeException(-131998, 21300083, a_prikaz, value.GetType().ToString());
             }
             return vrat;
 
@@ -522,7 +522,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz ELSE IF
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_ElseIf(GAdtCommand a_prikaz)
         {
@@ -542,7 +542,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz ELSE
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Else(GAdtCommand a_prikaz)
         {
@@ -560,7 +560,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz END IF
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>         
         private bool Delej_EndIf(GAdtCommand a_prikaz)
         {
@@ -580,7 +580,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz TRY
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Try(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -595,7 +595,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz CATCH
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Catch(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -616,7 +616,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz END TRY
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>   
         private bool Delej_EndTry(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {           
@@ -627,7 +627,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz ERROR STOP | IGNORE | NEPIS | PIS
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Error(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -660,7 +660,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz SEPAR ZNAK1 | ZNAK2
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Separ(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -685,7 +685,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz IGNORE (/D;J/)
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Ignore(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -700,7 +700,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz NEPIS(/D;J/)
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Nepis(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -713,7 +713,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz INCLUDE ( /S/ [,par1, .. ,par n])
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private object Delej_Include(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -753,7 +753,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz RETURN
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Return(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -771,7 +771,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz THROW
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Throw(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -787,7 +787,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz MESSAGEBOX
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_MessageBox(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -798,7 +798,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz PAUSE
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_Pause(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
@@ -808,7 +808,7 @@ namespace Telvovio.Support.ScriptEngine
         /// <summary>
         /// Provede příkaz ONERROR {IN/OUT}
         /// </summary>
-        /// <param name="a_AdtCommand"></param>
+        /// <param name="a_prikaz"></param>
         /// <returns></returns>
         private bool Delej_OnError(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {

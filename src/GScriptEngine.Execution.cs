@@ -243,11 +243,11 @@ namespace Telvovio.Support.ScriptEngine
                             else if (exc is GDBException && GDBException.IsSqlError(exc))
                             {
                                 GDBException dbex = (GDBException)exc;
-                                var setup_da_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
+                                var setup_db_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
 
                                 // Oracle is the fallback database type when the engine has no
                                 // active database setup.
-                                DatabaseType connection_db_type = (setup_da_type) ?? DatabaseType.Oracle;
+                                DatabaseType connection_db_type = (setup_db_type) ?? DatabaseType.Oracle;
 
                                 GAdtSqlCommandException ae = new GAdtSqlCommandException(21370084, 21300082, dbex, a_prikaz, connection_db_type, dbex.Message);
                                 
@@ -268,9 +268,9 @@ namespace Telvovio.Support.ScriptEngine
                             {
                                 // encapsulate exception
                                 GDBException dbex = (GDBException)exc;
-                                var setup_da_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
+                                var setup_db_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
 
-                                DatabaseType connection_db_type = (setup_da_type) ?? DatabaseType.Oracle;
+                                DatabaseType connection_db_type = (setup_db_type) ?? DatabaseType.Oracle;
 
                                 GAdtSqlCommandException ae = new GAdtSqlCommandException(21370080, 21300082, dbex, a_prikaz, connection_db_type, dbex.Message);
 
@@ -296,8 +296,8 @@ namespace Telvovio.Support.ScriptEngine
                             else if (exc is IOException && a_prikaz.command_base_type == CommandBaseTypeEnum.SqlCommand)
                             {
                                 // encapsulate exception
-                                var setup_da_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
-                                DatabaseType connection_db_type = (setup_da_type) ?? DatabaseType.Oracle;
+                                var setup_db_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
+                                DatabaseType connection_db_type = (setup_db_type) ?? DatabaseType.Oracle;
 
                                 GAdtSqlCommandException ae = new GAdtSqlCommandException(21370069, 21300094, exc, a_prikaz, connection_db_type, exc.Message);
                                 ae.AdtErrText = exc.Message;
@@ -324,8 +324,8 @@ namespace Telvovio.Support.ScriptEngine
                                 if (a_prikaz.command_base_type == CommandBaseTypeEnum.SqlCommand)
                                 {
                                     // encapsulate exception
-                                    var setup_da_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
-                                    DatabaseType connection_db_type = (setup_da_type) ?? DatabaseType.Oracle;
+                                    var setup_db_type = a_AdtEvalEng?.Database?.Setup?.ActiveDatabase;
+                                    DatabaseType connection_db_type = (setup_db_type) ?? DatabaseType.Oracle;
 
                                     GAdtSqlCommandException ae = new GAdtSqlCommandException(21370077, 21300095, exc, a_prikaz, connection_db_type, exc.Message);
                                     ae.AdtErrText = exc.Message;
@@ -826,9 +826,9 @@ namespace Telvovio.Support.ScriptEngine
             // ToUpper uses the current culture. The comparison below ignores case anyway.
             string search_key = "--" + a_request.var_name.ToUpper() + ":";
             string line;
-            using (TextReader sr2 = _AdtScriptSourceManager.MakeStreamReader(a_request.file_name))
+            using (TextReader reader = _AdtScriptSourceManager.MakeStreamReader(a_request.file_name))
             {
-                while ((line = sr2.ReadLine()) != null)
+                while ((line = reader.ReadLine()) != null)
                 {
                     if (line.StartsWith(search_key, StringComparison.InvariantCultureIgnoreCase))
                     {

@@ -36,7 +36,7 @@ namespace Telvovio.Support.ScriptEngine
             }
             catch (GAdtException ex)
             {
-                bool throw_exeption = true;
+                bool throw_exception = true;
 
                 // An error handler script is run only for GAdtException; other exceptions pass
                 // straight through to the caller.
@@ -61,17 +61,17 @@ namespace Telvovio.Support.ScriptEngine
 
                         // The handler runs as a macro, so its local variables are copied back into
                         // this engine.
-                        GAdtIncludeRequest adtIncludeRequest_script_name = new GAdtIncludeRequest(_AdtEvalEng, VTYPEINCLUDE.MACRO, _AdtEvalEng.error_script_name, parametry);
+                        GAdtIncludeRequest adtIncludeRequest = new GAdtIncludeRequest(_AdtEvalEng, VTYPEINCLUDE.MACRO, _AdtEvalEng.error_script_name, parametry);
 
-                        GAdtIncludeResponse adtIncludeResponse_script_name = this.RunInclude(adtIncludeRequest_script_name);
+                        GAdtIncludeResponse adtIncludeResponse = this.RunInclude(adtIncludeRequest);
 
-                        if (adtIncludeResponse_script_name.returnValues.Count() > 0)
+                        if (adtIncludeResponse.returnValues.Count() > 0)
                         {
-                            object ret1 = adtIncludeResponse_script_name.returnValues[0];
+                            object first_value = adtIncludeResponse.returnValues[0];
                             // The error counts as handled only when the handler's first return
                             // value is the boolean true; any other value, no value, or a failure
                             // inside the handler rethrows the original exception.
-                            if (ret1 is bool && (bool)ret1) throw_exeption = false;
+                            if (first_value is bool && (bool)first_value) throw_exception = false;
                         }
                     }
                     catch
@@ -80,7 +80,7 @@ namespace Telvovio.Support.ScriptEngine
                     }
                 }
 
-                if (throw_exeption)
+                if (throw_exception)
                 {
                     throw;
                 }
@@ -109,7 +109,7 @@ namespace Telvovio.Support.ScriptEngine
             }
             catch (GAdtException ex)
             {
-                bool throw_exeption = true;
+                bool throw_exception = true;
 
                 // Same error handler protocol as MainRun, applied to a single step.
                 if (!String.IsNullOrWhiteSpace(_AdtEvalEng.error_script_name))
@@ -129,14 +129,14 @@ namespace Telvovio.Support.ScriptEngine
                         parametry.Add("Var.error_from_char", (ex.AdtCommand?.from_line_char.ToString() ?? ""));
                         parametry.Add("Var.error_to_char", (ex.AdtCommand?.to_line_char.ToString() ?? ""));
 
-                        GAdtIncludeRequest adtIncludeRequest_script_name = new GAdtIncludeRequest(_AdtEvalEng, VTYPEINCLUDE.MACRO, _AdtEvalEng.error_script_name, parametry);
+                        GAdtIncludeRequest adtIncludeRequest = new GAdtIncludeRequest(_AdtEvalEng, VTYPEINCLUDE.MACRO, _AdtEvalEng.error_script_name, parametry);
 
-                        GAdtIncludeResponse adtIncludeResponse_script_name = this.RunInclude(adtIncludeRequest_script_name);
+                        GAdtIncludeResponse adtIncludeResponse = this.RunInclude(adtIncludeRequest);
 
-                        if (adtIncludeResponse_script_name.returnValues.Count() > 0)
+                        if (adtIncludeResponse.returnValues.Count() > 0)
                         {
-                            object ret1 = adtIncludeResponse_script_name.returnValues[0];
-                            if (ret1 is bool && (bool)ret1) throw_exeption = false;
+                            object first_value = adtIncludeResponse.returnValues[0];
+                            if (first_value is bool && (bool)first_value) throw_exception = false;
                         }
                     }
                     catch
@@ -145,7 +145,7 @@ namespace Telvovio.Support.ScriptEngine
                     }
                 }
 
-                if (throw_exeption)
+                if (throw_exception)
                 {
                     throw;
                 }

@@ -436,7 +436,7 @@ namespace Telvovio.Support.ScriptEngine
             a_var_list = null;
             GEvaluationEngineOnDictionary es = new GEvaluationEngineOnDictionary();
             EvaluationEngine.Expression e = null;
-            int _max_field_lenght = 0;
+            int max_field_length = 0;
 
             if (parameters != null)
             {
@@ -459,27 +459,27 @@ namespace Telvovio.Support.ScriptEngine
                     e = es.Parse(a_vyraz);
                     a_var_list = e.GetUserVariableList();
                 }
-                object _value = e.Evaluate();
+                object value = e.Evaluate();
                 // Null results still overwrite the field but do not count toward the length. For
                 // example results "ab", null and "abcd" return 4.
-                if (_value != null)
+                if (value != null)
                 {
-                    string _value2 = _value.ToString();
-                    if (_value2.Length > _max_field_lenght)
+                    string value_text = value.ToString();
+                    if (value_text.Length > max_field_length)
                     {
-                        _max_field_lenght = _value2.Length;
+                        max_field_length = value_text.Length;
                     }
                 }
                 if (d.ContainsKey(a_target_field))
                 {
-                    d[a_target_field] = _value;
+                    d[a_target_field] = value;
                 }
                 else
                 {
-                    d.Add(a_target_field, _value);
+                    d.Add(a_target_field, value);
                 }
             }
-            return _max_field_lenght;
+            return max_field_length;
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace Telvovio.Support.ScriptEngine
         {
             GEvaluationEngineOnDictionary es = new GEvaluationEngineOnDictionary();
             EvaluationEngine.Expression e = null;
-            int _max_field_lenght = 0;
+            int max_field_length = 0;
 
             if (parameters != null)
             {
@@ -506,25 +506,25 @@ namespace Telvovio.Support.ScriptEngine
                 {
                     e = es.Parse(a_vyraz);
                 }
-                object _value = e.Evaluate();
-                if (_value != null)
+                object value = e.Evaluate();
+                if (value != null)
                 {
-                    string _value2 = _value.ToString();
-                    if (_value2.Length > _max_field_lenght)
+                    string value_text = value.ToString();
+                    if (value_text.Length > max_field_length)
                     {
-                        _max_field_lenght = _value2.Length;
+                        max_field_length = value_text.Length;
                     }
                 }
                 if (d.ContainsKey(a_target_field))
                 {
-                    d[a_target_field] = _value;
+                    d[a_target_field] = value;
                 }
                 else
                 {
-                    d.Add(a_target_field, _value);
+                    d.Add(a_target_field, value);
                 }
             }
-            return _max_field_lenght;
+            return max_field_length;
         }
 
         /// <summary>
