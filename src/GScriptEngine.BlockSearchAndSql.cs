@@ -246,8 +246,7 @@ namespace Telvovio.Support.ScriptEngine
 
 		private bool Delej_SqlCommand(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
 		{
-			GAdtSqlEngine sqlEngine = new GAdtSqlEngine(a_AdtEvalEng);
-			return sqlEngine.Delej_SqlCommand(a_prikaz);
+			return new GAdtSqlEngine(a_AdtEvalEng).Delej_SqlCommand(a_prikaz);
 		}
 
 		private bool Delej_Commit(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)

@@ -73,7 +73,6 @@ namespace Telvovio.Support.ScriptEngine
                 while (!_AdtScriptReader.EndOfStream && !command_end)
                 {
                     start_stream_pos = _AdtScriptReader.stream_position;
-                    _ = _AdtScriptReader.stream_position_peek;
 
                     lastc = c;
                     c = _AdtScriptReader.Read();

@@ -164,9 +164,8 @@ namespace Telvovio.Support.ScriptEngine
                     }
                     //---------------- konec connection.name := konec  --------------------
 
-                    object h;
-                    h = a_AdtEvalEng.Evaluate(retezec);
-                    a_AdtEvalEng.SetVar(var_name, h);
+                    object value = a_AdtEvalEng.Evaluate(retezec);
+                    a_AdtEvalEng.SetVar(var_name, value);
                 }
                 catch (GAdtException e)
                 {
@@ -176,9 +175,9 @@ namespace Telvovio.Support.ScriptEngine
                     throw e;
                 }
             } else {
-                object h = null;
+                object value = null;
                 try {
-                    h = a_AdtEvalEng.Evaluate(retezec);
+                    value = a_AdtEvalEng.Evaluate(retezec);
                 } catch (GAdtException e) {
                     e.AdtCommand = a_prikaz;
                     throw e;
@@ -186,15 +185,15 @@ namespace Telvovio.Support.ScriptEngine
 
                 // With several targets, the expression must return a list whose length matches the
                 // number of targets. Values are assigned in order.
-                if (h is List<object>) {
-                    List<object> h1 = (List<object>)h;
-                    if (h1.Count != proms.Length) {
-                        var ex = new GAdtInvalidArgumentException(21370072, 21300182, a_prikaz, h1.Count.ToString(), proms.Length.ToString());
+                if (value is List<object>) {
+                    List<object> values = (List<object>)value;
+                    if (values.Count != proms.Length) {
+                        var ex = new GAdtInvalidArgumentException(21370072, 21300182, a_prikaz, values.Count.ToString(), proms.Length.ToString());
                         ex.HardError = true;
                         throw ex;
                     }
-                    for (int j = 0; j < h1.Count; j++) {
-                        a_AdtEvalEng.SetVar(proms[j], h1[j]);
+                    for (int j = 0; j < values.Count; j++) {
+                        a_AdtEvalEng.SetVar(proms[j], values[j]);
                     }
                 } else {
                     // A single value assigned to several targets is reported as a syntax error.
@@ -651,7 +650,7 @@ namespace Telvovio.Support.ScriptEngine
                 // Unknown keywords are expected to be rejected when the script is parsed.
                 default:
                     //nemelo by nastat, osetreno uz pri parsovani
-                    throw new GAdtInvalidSyntaxException(21370012, 21300117, (GAdtCommand)null);
+                    throw new GAdtInvalidSyntaxException(21370012, 21300117, null);
             }
             return true;
         }
@@ -676,7 +675,7 @@ namespace Telvovio.Support.ScriptEngine
                     break;
                 default:
                     //nemelo by nastat, osetreno uz pri parsovani
-                    throw new GAdtInvalidSyntaxException(21370019, 21300116, (GAdtCommand)null);
+                    throw new GAdtInvalidSyntaxException(21370019, 21300116, null);
             }
             return true;
         }

@@ -161,7 +161,7 @@ namespace Telvovio.Support.ScriptEngine
                             // Only category 3660 triggers the reconnect-and-retry path, while
                             // attempts are left. Every other SQL error falls through to normal
                             // error handling.
-                            if ((int)exc_db.exceptionCategory.GetValueOrDefault() == 3660 && retry_count > 0)
+                            if (exc_db.exceptionCategory.GetValueOrDefault() == 3660 && retry_count > 0)
                             {
                                 do_retry = true;
                                 // is_retry keeps the do-while looping. do_retry makes the next
@@ -408,7 +408,7 @@ namespace Telvovio.Support.ScriptEngine
 
                             // Stores the substituted text back so later logging and catch blocks
                             // see the readable message.
-                            if (exc is GAdtException) ((GAdtException)exc).AdtErrText = err_text;
+                            if (exc_adt != null) exc_adt.AdtErrText = err_text;
 
 
                             // An open TRY block takes priority over err_stop and over the user
@@ -463,14 +463,13 @@ namespace Telvovio.Support.ScriptEngine
                                     // Logs the command before the detailed error, so the command
                                     // entry comes first in the log.
                                     a_AdtEvalEng.LogAdtCommand(a_prikaz, true);
-                                    GAdtException exe = exc as GAdtException;
-                                    if (exe != null)
+                                    if (exc_adt != null)
                                     {
-                                        a_AdtEvalEng.LogAdtError(exe);
+                                        a_AdtEvalEng.LogAdtError(exc_adt);
                                         // Overwrites the command's SQL text with the substituted
                                         // log text, so the error record shows the values used.
                                         a_prikaz.command_text_sql = a_prikaz.command_log_text;
-                                        exe.AdtErrText = sb.ToString();
+                                        exc_adt.AdtErrText = sb.ToString();
                                     }
                                     else
                                     {
@@ -516,11 +515,9 @@ namespace Telvovio.Support.ScriptEngine
                                     {
                                         // Only ADT exceptions carry a number that can be ignored.
                                         // For other exceptions the choice behaves like Continue.
-                                        GAdtException adte = exc as GAdtException;
-
-                                        if (adte != null)
+                                        if (exc_adt != null)
                                         {
-                                            a_AdtEvalEng.AddTo_err_ignore(adte.AdtErrNumber);
+                                            a_AdtEvalEng.AddTo_err_ignore(exc_adt.AdtErrNumber);
                                         }
 
                                         ret_val = true;

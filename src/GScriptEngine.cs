@@ -699,7 +699,7 @@ namespace Telvovio.Support.ScriptEngine
                 else
                 {
                     // Without a handler a display request is an error rather than being skipped.
-                    throw new GAdtInternalException(21370018, 21300098, (GAdtCommand)null);
+                    throw new GAdtInternalException(21370018, 21300098, null);
                 }
             }
 
