@@ -240,7 +240,7 @@ namespace Telvovio.Support.ScriptEngine
                         var ch = (BlockingCollection<GAdtCommand>)a_fronta;
                         try
                         {
-                            #region Načtení příkazù a pøibalení do fronty
+                            #region Načtení příkazů a přibalení do fronty
                             GAdtCommand command = null;
 
                             do
@@ -603,7 +603,7 @@ namespace Telvovio.Support.ScriptEngine
         }
 
         /// <summary>
-        /// odloadovat(UnLoadScript)Â script "path.script"; 
+        /// odloadovat(UnLoadScript) script "path.script"; 
         /// </summary>
         /// <param name="a_request"></param>
         private GAdtUnLoadScriptResponse DoUnLoad(GAdtUnLoadScriptRequest a_request)
