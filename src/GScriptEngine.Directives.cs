@@ -35,31 +35,31 @@ namespace Telvovio.Support.ScriptEngine
             // Empty entries are dropped, so "a,,b" names two targets.
             string[] proms = prom.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (var i in proms) {
-                var p = i.Trim();
+            foreach (var target in proms) {
+                var name = target.Trim();
                 // Every target is checked before anything is evaluated, so an assignment to a
                 // constant or a read-only system variable fails with no side effects.
-                if (a_AdtEvalEng.IsConstant(p)) {
-                    _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do konstanty " + p + ".");
-                    var ex = new GAdtInvalidSyntaxException(21370149, 21300216, a_prikaz, p);
+                if (a_AdtEvalEng.IsConstant(name)) {
+                    _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do konstanty " + name + ".");
+                    var ex = new GAdtInvalidSyntaxException(21370149, 21300216, a_prikaz, name);
                     ex.HardError = true;
                     throw ex;
                 }
-                if (a_AdtEvalEng.IsSystemVar(p)) {
-                    _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do systémové proměnné " + p + ". Ta je určena pouze pro čtení.");
-                    var ex = new GAdtInvalidSyntaxException(21370150, 21300217, a_prikaz, p);
+                if (a_AdtEvalEng.IsSystemVar(name)) {
+                    _AdtEvalEng.LogError("Syntax error. Byl učiněn pokus o přiřazení do systémové proměnné " + name + ". Ta je určena pouze pro čtení.");
+                    var ex = new GAdtInvalidSyntaxException(21370150, 21300217, a_prikaz, name);
                     ex.HardError = true;
                     throw ex; 
                 }
                 // Assigning an SQL system variable or an undefined variable is still allowed. It
                 // is only logged as a warning in the VRT_GOPAL and VRT_SQL_SELECT run types.
-                if (a_AdtEvalEng.IsSqlSystemVar(p, false)) {
+                if (a_AdtEvalEng.IsSqlSystemVar(name, false)) {
                     if ((_AdtEvalEng.run_type == VRUNTYPE.VRT_GOPAL) || (_AdtEvalEng.run_type == VRUNTYPE.VRT_SQL_SELECT)) {
-                        _AdtEvalEng.LogError("Syntax warning. Byl učiněn pokus o přiřazení do systémové proměnné " + p + ". Ta by se již neměla nastavovat.");
+                        _AdtEvalEng.LogError("Syntax warning. Byl učiněn pokus o přiřazení do systémové proměnné " + name + ". Ta by se již neměla nastavovat.");
                     }
-                } else if (!a_AdtEvalEng.TestVar(p)) {
+                } else if (!a_AdtEvalEng.TestVar(name)) {
                     if ((_AdtEvalEng.run_type == VRUNTYPE.VRT_GOPAL) || (_AdtEvalEng.run_type == VRUNTYPE.VRT_SQL_SELECT)) {
-                        _AdtEvalEng.LogError("Syntax warning. Byl učiněn pokus o přiřazení do nedefinované proměnné " + p + ". Tato konstrukce by se již neměla používat.");
+                        _AdtEvalEng.LogError("Syntax warning. Byl učiněn pokus o přiřazení do nedefinované proměnné " + name + ". Tato konstrukce by se již neměla používat.");
                     }
                 }
             }
@@ -632,8 +632,8 @@ namespace Telvovio.Support.ScriptEngine
         {
             // The keyword comparison is done on upper-cased text, so ERROR stop and ERROR STOP are
             // equivalent.
-            string b = GStrFce.CutFrom(a_prikaz.command_text.ToUpper(), "ERROR", false);
-            switch (b.Trim())
+            string mode = GStrFce.CutFrom(a_prikaz.command_text.ToUpper(), "ERROR", false);
+            switch (mode.Trim())
             {
                 case "STOP":
                     a_AdtEvalEng.SetVar("Var.err_stop", true);
@@ -663,8 +663,8 @@ namespace Telvovio.Support.ScriptEngine
         /// <returns></returns>
         private bool Delej_Separ(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            string b = GStrFce.CutFrom(a_prikaz.command_text.ToUpper(), "SEPAR", false);
-            switch (b.Trim())
+            string mode = GStrFce.CutFrom(a_prikaz.command_text.ToUpper(), "SEPAR", false);
+            switch (mode.Trim())
             {
                 case "ZNAK2":
                     // ZNAK2 sets a two-character separator ";;". ZNAK1 sets a single ";".
@@ -689,9 +689,9 @@ namespace Telvovio.Support.ScriptEngine
         private bool Delej_Ignore(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
             // The text between the parentheses is stored upper-cased as Var.err_ignore.
-            string b = GStrFce.CutFromTo(a_prikaz.command_text.ToUpper(), "(", ")", false);
-            b = b.Trim();
-            a_AdtEvalEng.SetVar("Var.err_ignore", b);
+            string codes = GStrFce.CutFromTo(a_prikaz.command_text.ToUpper(), "(", ")", false);
+            codes = codes.Trim();
+            a_AdtEvalEng.SetVar("Var.err_ignore", codes);
             return true;
         }
 
@@ -703,9 +703,9 @@ namespace Telvovio.Support.ScriptEngine
         /// <returns></returns>
         private bool Delej_Nepis(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            string b = GStrFce.CutFromTo(a_prikaz.command_text.ToUpper(), "(", ")", false);
-            b = b.Trim();
-            a_AdtEvalEng.SetVar("Var.err_nepis", b);
+            string codes = GStrFce.CutFromTo(a_prikaz.command_text.ToUpper(), "(", ")", false);
+            codes = codes.Trim();
+            a_AdtEvalEng.SetVar("Var.err_nepis", codes);
             return true;
         }
 
@@ -717,28 +717,28 @@ namespace Telvovio.Support.ScriptEngine
         private object Delej_Include(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
 
-            var p = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
+            var script = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
             string param_list = "";
             // Parameters are given either in square brackets or as a comma list after the script
-            // name. For example, "(s, a, b)" gives p "s" and the parameters "a, b".
-            if (p.Contains("[")) {
-                param_list = GStrFce.CutFromTo(p, "[", "]", false);
-                p = GStrFce.CutTo(p, "[", false);
+            // name. For example, "(s, a, b)" gives script "s" and the parameters "a, b".
+            if (script.Contains("[")) {
+                param_list = GStrFce.CutFromTo(script, "[", "]", false);
+                script = GStrFce.CutTo(script, "[", false);
             } else {
-                param_list = p.CutFrom(",");
+                param_list = script.CutFrom(",");
                 // The comma is appended so that a name with no parameters still cuts correctly.
-                p = (p + ",").CutTo(",");
+                script = (script + ",").CutTo(",");
             }
            
-            p = p.Trim();
+            script = script.Trim();
             // Anything that is not a Var. reference or a known constant is quoted, so it is
             // evaluated as a literal script name.
-            if (!p.StartsWith("Var.", StringComparison.OrdinalIgnoreCase) && !a_AdtEvalEng.Constants.ContainsKey(p)) {
-                p = "'" + p + "'";
+            if (!script.StartsWith("Var.", StringComparison.OrdinalIgnoreCase) && !a_AdtEvalEng.Constants.ContainsKey(script)) {
+                script = "'" + script + "'";
             }
 
 
-            var vrat = a_AdtEvalEng.Delej_Include(a_prikaz, p, param_list);
+            var vrat = a_AdtEvalEng.Delej_Include(a_prikaz, script, param_list);
 
             /// Pokud byl v includovaném scriptu zavolán STOP, přenese se stav zastavení i sem
             if (a_AdtEvalEng.IsHalt){
@@ -758,13 +758,13 @@ namespace Telvovio.Support.ScriptEngine
         {
             // The text between the parentheses is cut by SubsSubstr first. If it is empty,
             // everything after RETURN is used instead.
-            string s = GStrFce.SubsSubstr(a_prikaz.command_text, "(", ")");
-            string p = GStrFce.CutFromTo(a_prikaz.command_text, s, "(", ")", false);
-            if (p.Trim() == string.Empty)
+            string search_text = GStrFce.SubsSubstr(a_prikaz.command_text, "(", ")");
+            string expr = GStrFce.CutFromTo(a_prikaz.command_text, search_text, "(", ")", false);
+            if (expr.Trim() == string.Empty)
             {
-                p = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "RETURN", false);
+                expr = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "RETURN", false);
             }
-            return a_AdtEvalEng.Delej_Return(p);
+            return a_AdtEvalEng.Delej_Return(expr);
         }
 
         /// <summary>
@@ -774,13 +774,13 @@ namespace Telvovio.Support.ScriptEngine
         /// <returns></returns>
         private bool Delej_Throw(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            var p = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
+            var expr = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
             // Empty parentheses fall back to the text after THROW.
-            if (p.Trim() == string.Empty)
+            if (expr.Trim() == string.Empty)
             {
-                p = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "THROW", false);
+                expr = GStrFce.CutFrom(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "THROW", false);
             }
-            return a_AdtEvalEng.Delej_Throw(a_prikaz, p);
+            return a_AdtEvalEng.Delej_Throw(a_prikaz, expr);
         }
 
         /// <summary>
@@ -790,8 +790,8 @@ namespace Telvovio.Support.ScriptEngine
         /// <returns></returns>
         private bool Delej_MessageBox(GEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            string p = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
-            return a_AdtEvalEng.Delej_Message(a_prikaz, p);
+            string expr = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
+            return a_AdtEvalEng.Delej_Message(a_prikaz, expr);
         }
 
         /// <summary>
@@ -815,11 +815,11 @@ namespace Telvovio.Support.ScriptEngine
             string rezim = GStrFce.CutFromTo(a_prikaz.command_text, "(", ")", false);
             // The script name is the text after INCLUDE, taken from upper-cased text. The mode is
             // the text inside the parentheses.
-            string sc = GStrFce.CutFrom(a_prikaz.command_text, ")", false);
-            sc = GStrFce.CutFrom(sc.ToUpper(), "INCLUDE", false);
-            sc = sc.Trim();
+            string script = GStrFce.CutFrom(a_prikaz.command_text, ")", false);
+            script = GStrFce.CutFrom(script.ToUpper(), "INCLUDE", false);
+            script = script.Trim();
 
-            _AdtEvalEng.Delej_OnError(a_prikaz, rezim, sc);
+            _AdtEvalEng.Delej_OnError(a_prikaz, rezim, script);
             return vrat;
         }
     }
