@@ -35,7 +35,7 @@ namespace Telvovio.Support.ScriptEngine
             char string_constant_sign = ' ';
             bool string_const_start = false;
             bool string_const_with_N = false;
-            bool fc = true;
+            bool word_ended = true;
             bool comment = false;
             bool string_constant_escape = false;
             bool string_constant_in_constant = false;
@@ -120,7 +120,7 @@ namespace Telvovio.Support.ScriptEngine
                             _AdtScriptReader.command_text_orig = new StringBuilder();
                             _AdtScriptReader.command_text_orig.Append("--");
                             ret_command_text.Append("--");
-                            fc = false;
+                            word_ended = false;
                             // Collects the directive keyword up to the first whitespace, ';' or
                             // '('. A whitespace or ';' is stored as one trailing space, so "--##IF
                             // x" yields "--##IF ". A '(' is stored as itself, so "--##CATCH("
@@ -134,32 +134,32 @@ namespace Telvovio.Support.ScriptEngine
                                 if (c == ';')
                                 {
                                     ret_command_text.Append(' ');
-                                    fc = true;
+                                    word_ended = true;
                                     // The ';' is handled again by the body loop, where it ends the
                                     // command.
                                     reread_c = true;
                                 }
                                 else if (c == '\n' || c == '\r' || c == ' ' || c == '\t')
                                 {
-                                    if (fc) continue;
+                                    if (word_ended) continue;
                                     else
                                     {
                                         ret_command_text.Append(' ');
-                                        fc = true;
+                                        word_ended = true;
                                         continue;
                                     }
                                 }
                                 else if (c == '(')
                                 {
-                                    if (!fc)
+                                    if (!word_ended)
                                     {
                                         ret_command_text.Append(c);
-                                        fc = true;
+                                        word_ended = true;
                                     }
                                 }
                                 else ret_command_text.Append(c);
 
-                            } while (!_AdtScriptReader.EndOfStream && !fc);
+                            } while (!_AdtScriptReader.EndOfStream && !word_ended);
 
                             string command_cname = ret_command_text.ToString().ToUpper();
                             // Each group is chosen by length, and the index switch then picks a
@@ -554,7 +554,7 @@ namespace Telvovio.Support.ScriptEngine
                         _AdtScriptReader.command_text_orig = new StringBuilder();
                         _AdtScriptReader.command_text_orig.Append(c);
                         ret_command_text.Append(c);
-                        fc = false;
+                        word_ended = false;
                         // Collects the first SQL word the same way as the directive keyword, but
                         // '(' has no special meaning here.
                         do //# loop - read next chars after first
@@ -564,18 +564,18 @@ namespace Telvovio.Support.ScriptEngine
                             if (c == ';')
                             {
                                 ret_command_text.Append(' ');
-                                fc = true;
+                                word_ended = true;
                                 reread_c = true;
                             }
                             else if (c == '\n' || c == '\r' || c == ' ' || c == '\t')
                             {
-                                if (fc) continue;
+                                if (word_ended) continue;
                                 ret_command_text.Append(' ');
-                                fc = true;
+                                word_ended = true;
                                 continue;
                             }
                             else ret_command_text.Append(c);
-                        } while (!_AdtScriptReader.EndOfStream && !fc);
+                        } while (!_AdtScriptReader.EndOfStream && !word_ended);
 
 
                         string command_cname = ret_command_text.ToString().ToUpper();
@@ -855,7 +855,7 @@ namespace Telvovio.Support.ScriptEngine
                         string_const_start = false;
                         string_constant_in_constant = false;
                         string_constant_escape = false;
-                        fc = false;
+                        word_ended = false;
                         comment = false;
                         break;
                     }
@@ -896,7 +896,7 @@ namespace Telvovio.Support.ScriptEngine
 
                                     string_const_start = false;
                                     string_constant_in_constant = false;
-                                    fc = false;
+                                    word_ended = false;
                                     string_constant_escape = false;
                                     comment = false;
                                     // Constant names use symbols.Count + 1, which also counts
@@ -968,7 +968,7 @@ namespace Telvovio.Support.ScriptEngine
                                 // It was appended as an ordinary character one step before.
                                 if (lastc == '$') ret_command_text.Length = ret_command_text.Length - 1;
                                 string_constant_in_constant = false;
-                                fc = false;
+                                word_ended = false;
                                 string_constant_escape = false;
                                 comment = false;
                                 string_value = "";
@@ -1061,7 +1061,7 @@ namespace Telvovio.Support.ScriptEngine
                             string_const_start = false;
                             string_constant_in_constant = false;
                             string_constant_escape = false;
-                            fc = false;
+                            word_ended = false;
                             comment = false;
                             m_argument_count ++;
                             // For example, with m_symbol_size 10 and the third argument, the name
@@ -1098,7 +1098,7 @@ namespace Telvovio.Support.ScriptEngine
                             string_const_start = false;
                             string_constant_in_constant = false;
                             string_constant_escape = false;
-                            fc = false;
+                            word_ended = false;
                             comment = false;
                             string_value = "";
                             // The character after the name is handled again, so a ';' still ends
@@ -1124,7 +1124,7 @@ namespace Telvovio.Support.ScriptEngine
                             string_const_start = false;
                             string_constant_in_constant = false;
                             string_constant_escape = false;
-                            fc = false;
+                            word_ended = false;
                             comment = false;
                             m_argument_count ++;
                             tmp_symbol_name = "Bin._ca" + m_argument_count.ToString().PadLeft(m_symbol_size - 3, '0');
@@ -1145,7 +1145,7 @@ namespace Telvovio.Support.ScriptEngine
                             string_const_start = false;
                             string_constant_in_constant = false;
                             string_constant_escape = false;
-                            fc = false;
+                            word_ended = false;
                             comment = false;
                             // In _skip_command mode attributes are kept as written and give no
                             // error.
@@ -1257,7 +1257,7 @@ namespace Telvovio.Support.ScriptEngine
                             string_const_start = false;
                             string_constant_in_constant = false;
                             string_constant_escape = false;
-                            fc = false;
+                            word_ended = false;
                             comment = false;
                             // Reads the second ';' of a ";;" pair, so that the next call does not
                             // see it as an empty command.
@@ -1283,7 +1283,7 @@ namespace Telvovio.Support.ScriptEngine
                                 if (c == ' ' || c == '\t')
                                 {
                                     ret_command_text.Append(c);
-                                    fc = true;
+                                    word_ended = true;
                                     comment = false;
                                     string_constant_escape = false;
                                     continue;
@@ -1291,10 +1291,10 @@ namespace Telvovio.Support.ScriptEngine
                             }
                             if (c == ' ' || c == '\t')
                             {
-                                if (!fc)
+                                if (!word_ended)
                                 {
                                     ret_command_text.Append(' ');
-                                    fc = true;
+                                    word_ended = true;
                                     comment = false;
                                     string_constant_escape = false;
                                     continue;
@@ -1347,7 +1347,7 @@ namespace Telvovio.Support.ScriptEngine
                                 string_const_start = false;
                                 string_constant_in_constant = false;
                                 string_constant_escape = false;
-                                fc = false;
+                                word_ended = false;
                                 comment = false;
                                 if (command_end) break;
                                 else if (_AdtScriptReader.EndOfStream) break;
@@ -1358,7 +1358,7 @@ namespace Telvovio.Support.ScriptEngine
                                 string_constant_escape = false;
                                 comment = true;
                                 ret_command_text.Append(c);
-                                fc = false;
+                                word_ended = false;
                             }
                             else if (c != ' ' && c != '\t')
                             {
@@ -1371,7 +1371,7 @@ namespace Telvovio.Support.ScriptEngine
                                     vyraz_let = false;//--LET nepovinne pouziti - optional using
                                 }
                                 ret_command_text.Append(c);
-                                fc = false;
+                                word_ended = false;
                                 // A backslash outside a string marks the next quote as escaped, so
                                 // that quote does not open a string.
                                 if (c == '\\') string_constant_escape = true;
@@ -1395,7 +1395,7 @@ namespace Telvovio.Support.ScriptEngine
                                             string_const_start = false;
                                             string_constant_in_constant = false;
                                             string_constant_escape = false;
-                                            fc = false;
+                                            word_ended = false;
                                             break; //# končí command
                                         }
                                     }
