@@ -390,8 +390,8 @@ namespace Telvovio.Support.ScriptEngine {
       bool nalezen_text = false;
       bool end_line_or_file = false;
       Char znak;
-      int script_line_num = 0;
-      int script_char_num = 0;
+      int stream_position = 0;
+      int stream_position_peek = 0;
 
       // At the end of the script there is no command, so a search for a block end stops there.
       if (_AdtScriptReader.EndOfStream) return null;
@@ -586,7 +586,7 @@ namespace Telvovio.Support.ScriptEngine {
           // This command is built only to carry the location into the exception; its end positions
           // are the reader's current ones.
           akt_adt_cmd = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.ADT, cmd_type, adt_cmd, adt_cmd, this.script_name, this.script_stack,
-                               script_line_num, script_char_num, this.stream_end_position,
+                               stream_position, stream_position_peek, this.stream_end_position,
                                read_cycle_char_num_start, this._AdtScriptReader.akt_char_num,
                                read_cycle_line_num_start, this._AdtScriptReader.akt_line_num,
                                read_cycle_line_char_num_start, this._AdtScriptReader.akt_line_char_num,
@@ -615,7 +615,7 @@ namespace Telvovio.Support.ScriptEngine {
       }
       adt_cmd = adt_cmd.Trim();
       akt_adt_cmd = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.ADT, cmd_type, adt_cmd, adt_cmd, this.script_name, this.script_stack,
-                               script_line_num, script_char_num, this.stream_end_position,
+                               stream_position, stream_position_peek, this.stream_end_position,
                                read_cycle_char_num_start, read_cycle_char_num_end,
                                read_cycle_line_num_start, read_cycle_line_num_end,
                                read_cycle_line_char_num_start, read_cycle_line_char_num_end,
